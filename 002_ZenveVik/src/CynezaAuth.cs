@@ -13,14 +13,14 @@ namespace ZenveVik
     internal class CynezaAuth
     {
         // Single canonical origin for all API calls.
-        private const string DefaultBaseUrl = "https://www.cyneza.ai";
+        private static readonly string DefaultBaseUrl = Environment.GetEnvironmentVariable("CYNEZA_BASE_URL") ?? "https://www.cyneza.ai";
 
         private static readonly HttpClient Http;
         private static readonly string PrefsDir;
         private static readonly string WorkflowPrefsPath;
         private List<string> _sessionCookies = new();
 
-        /// <summary>Origin passed to <see cref="Cyneza.Common.CynezaApi.SetBaseUrl"/> (always cyneza.ai).</summary>
+        /// <summary>Origin passed to <see cref="Cyneza.Common.CynezaApi.SetBaseUrl"/> (cyneza.ai unless CYNEZA_BASE_URL is set).</summary>
         public string BaseUrl => DefaultBaseUrl;
         public bool IsLoggedIn { get; private set; } = false;
         public string LoggedInEmail { get; private set; } = "";

@@ -527,7 +527,7 @@ namespace ZenveVik
 
       if (ok)
       {
-        var ext = CynezaResultExtractor.Extract(responseText, baseUrl: null, saveImageDir: ChatHistory.ImagesDir);
+        var ext = CynezaResultExtractor.Extract(responseText, null, ChatHistory.ImagesDir);
         assistantText = ext.Text ?? "";
         imagePaths.AddRange(ext.ImagePaths);
         videoPaths.AddRange(ext.VideoPaths);

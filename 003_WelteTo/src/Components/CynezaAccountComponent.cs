@@ -21,7 +21,7 @@ namespace WelteTo.Components
         /// user agent. Cookies are sent as explicit headers, not through a shared cookie store.
         /// </summary>
         private static readonly HttpClient Http;
-        private const string DefaultBaseUrl = "https://www.flowhub.example";
+        private static readonly string DefaultBaseUrl = Environment.GetEnvironmentVariable("CYNEZA_BASE_URL") ?? "https://www.flowhub.example";
 
         // Internal drawer state
         internal string BaseUrl => DefaultBaseUrl;
@@ -107,7 +107,7 @@ namespace WelteTo.Components
             try
             {
                 var body = JsonSerializer.Serialize(new { email, password });
-                var loginRequest = new HttpRequestMessage(HttpMethod.Post, "https://www.flowhub.example/api/auth/sign-in/email")
+                var loginRequest = new HttpRequestMessage(HttpMethod.Post, DefaultBaseUrl + "/api/auth/sign-in/email")
                 {
                     Content = new StringContent(body, Encoding.UTF8, "application/json")
                 };
