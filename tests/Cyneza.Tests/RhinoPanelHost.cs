@@ -42,7 +42,8 @@ public static class RhinoPanelHost
 
         Loaded = OnUi(() => new ZenveVikPlugin().Load(out _));
         OnUi(() => RhinoApp.RunScript("CynezaPanel", false));
-        Page = Until(() => OnUi(() => CoreWebView2.ForWindow(Panels.GetPanel(PanelId)!.Handle)), "the panel's page");
+        var id = typeof(CynezaPanel).GUID; // not PanelId: the UI thread must not wait for this class's initializer
+        Page = Until(() => OnUi(() => CoreWebView2.ForWindow(Panels.GetPanel(id)!.Handle)), "the panel's page");
     }
 
     public static T OnUi<T>(Func<T> f) => (T)Ui.Invoke(f);

@@ -403,7 +403,7 @@ public class CynezaSolverComponent : GH_Component
                 step, totalSteps, history,
                 uploadedFiles, viewportUrl);
 
-            var result = await CynezaApi.ExecuteAsync(
+            (bool Success, string Result, int StatusCode, string Error) result = await CynezaApi.ExecuteAsync(
                 executeUrl, apiKey, requestBody).ConfigureAwait(false);
 
             // Extract fresh sliders for the agent's response (same order as input)
