@@ -9,7 +9,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
-using Grasshopper.Kernel.Attributes;
 
 namespace Grasshopper.Kernel
 {
