@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 
+// The hosts' and the library's state is static (sessions, the active canvas), as in the real hosts: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Cyneza.Tests;
 
 /// <summary>

@@ -4,11 +4,6 @@ using Cyneza.Common;
 
 namespace Cyneza.Tests;
 
-// CynezaApi keeps its session cookies in one static list, so these tests run apart from the others.
-[CollectionDefinition("CynezaApi session", DisableParallelization = true)]
-public class CynezaApiSessionCollection { }
-
-[Collection("CynezaApi session")]
 public class ServiceTests
 {
     private static string SignInCookie()
