@@ -27,20 +27,22 @@ internal static class Program
         RhinoApp.WriteLine("ZenveVik: " + loaded + " " + error);
         RhinoApp.RunScript("CynezaPanel", true);
 
+        // Grasshopper loads its plug-in assemblies at start; the component server then lists their objects.
+        System.Reflection.Assembly.Load("WelteTo");
         var editor = new GH_DocumentEditor();
         var doc = new GH_Document();
-        var account = Place(doc, "Cyneza Account", 40, 40);
-        var select = Place(doc, "Cyneza Select Workflow", 340, 40);
-        var prompt = Place(doc, "Cyneza Prompt Input", 340, 260);
-        var run = Place(doc, "Cyneza Run", 640, 40);
-        var display = Place(doc, "Cyneza Display", 940, 40);
-        var solver = Place(doc, "Cyneza Solver", 640, 420);
-        var width = Place(doc, "Number Slider", 340, 480);
-        var height = Place(doc, "Number Slider", 340, 540);
-        var status = Place(doc, "Panel", 940, 320);
-        var graph = Place(doc, "Cyneza Graph", 40, 640);
-        var groupSlider = Place(doc, "Number Slider", 340, 660);
-        var groupPanel = Place(doc, "Panel", 340, 720);
+        var account = Place(doc, "Cyneza Account", 20, 20);
+        var select = Place(doc, "Cyneza Select Workflow", 340, 20);
+        var prompt = Place(doc, "Cyneza Prompt Input", 340, 160);
+        var run = Place(doc, "Cyneza Run", 660, 20);
+        var display = Place(doc, "Cyneza Display", 660, 200);
+        var solver = Place(doc, "Cyneza Solver", 660, 420);
+        var width = Place(doc, "Number Slider", 340, 420);
+        var height = Place(doc, "Number Slider", 340, 470);
+        var status = Place(doc, "Panel", 1000, 20);
+        var graph = Place(doc, "Cyneza Graph", 20, 640);
+        var groupSlider = Place(doc, "Number Slider", 360, 600);
+        var groupPanel = Place(doc, "Panel", 360, 650);
         width.NickName = "Width";
         height.NickName = "Height";
         groupSlider.NickName = "Depth";
@@ -62,7 +64,7 @@ internal static class Program
         Wire(select, 0, solver, 0);
         Wire(run, 0, display, 0);
         Wire(run, 1, status, 0);
-        var groupName = Place(doc, "Panel", 40, 560);
+        var groupName = Place(doc, "Panel", 20, 500);
         ((GH_Panel)groupName).UserText = "Massing";
         Wire(groupName, 0, graph, 0);
 
