@@ -32,17 +32,17 @@ internal static class Program
         var editor = new GH_DocumentEditor();
         var doc = new GH_Document();
         var account = Place(doc, "Cyneza Account", 20, 20);
-        var select = Place(doc, "Cyneza Select Workflow", 340, 20);
-        var prompt = Place(doc, "Cyneza Prompt Input", 340, 160);
-        var run = Place(doc, "Cyneza Run", 660, 20);
-        var display = Place(doc, "Cyneza Display", 660, 200);
-        var solver = Place(doc, "Cyneza Solver", 660, 420);
-        var width = Place(doc, "Number Slider", 340, 420);
-        var height = Place(doc, "Number Slider", 340, 470);
-        var status = Place(doc, "Panel", 1000, 20);
-        var graph = Place(doc, "Cyneza Graph", 20, 640);
-        var groupSlider = Place(doc, "Number Slider", 360, 600);
-        var groupPanel = Place(doc, "Panel", 360, 650);
+        var select = Place(doc, "Cyneza Select Workflow", 470, 20);
+        var prompt = Place(doc, "Cyneza Prompt Input", 470, 200);
+        var run = Place(doc, "Cyneza Run", 920, 20);
+        var display = Place(doc, "Cyneza Display", 920, 260);
+        var solver = Place(doc, "Cyneza Solver", 920, 560);
+        var width = Place(doc, "Number Slider", 470, 480);
+        var height = Place(doc, "Number Slider", 470, 530);
+        var status = Place(doc, "Panel", 1370, 20);
+        var graph = Place(doc, "Cyneza Graph", 20, 760);
+        var groupSlider = Place(doc, "Number Slider", 490, 680);
+        var groupPanel = Place(doc, "Panel", 490, 730);
         width.NickName = "Width";
         height.NickName = "Height";
         groupSlider.NickName = "Depth";
@@ -64,11 +64,12 @@ internal static class Program
         Wire(select, 0, solver, 0);
         Wire(run, 0, display, 0);
         Wire(run, 1, status, 0);
-        var groupName = Place(doc, "Panel", 20, 500);
+        var groupName = Place(doc, "Panel", 20, 600);
         ((GH_Panel)groupName).UserText = "Massing";
         Wire(groupName, 0, graph, 0);
 
         Instances.ActiveCanvas.Document = doc;
+        Instances.ActiveCanvas.Viewport.Zoom = 0.75f;
         doc.NewSolution(false);
 
         var console = new Thread(() => ReadCommandLine(editor)) { IsBackground = true };
