@@ -58,7 +58,19 @@ namespace Grasshopper.Kernel
         public IGH_Attributes Parent { get; set; }
         public IGH_Attributes GetTopLevel => Parent == null ? this : Parent.GetTopLevel;
 
-        public virtual PointF Pivot { get; set; }
+        private PointF _pivot;
+        /// <summary>True from creation, a move or ExpireLayout until the next layout.</summary>
+        private protected bool m_layoutExpired = true;
+
+        public virtual PointF Pivot
+        {
+            get => _pivot;
+            set
+            {
+                if (value != _pivot) m_layoutExpired = true;
+                _pivot = value;
+            }
+        }
         public virtual RectangleF Bounds { get; set; }
         public virtual bool Selected { get; set; }
         public virtual bool AllowMessageBalloon => true;
@@ -67,10 +79,23 @@ namespace Grasshopper.Kernel
         public virtual PointF InputGrip => new PointF(Bounds.Left, Bounds.Top + Bounds.Height / 2);
         public virtual PointF OutputGrip => new PointF(Bounds.Right, Bounds.Top + Bounds.Height / 2);
 
-        /// <summary>The canvas lays every object out before it paints, so an expired layout only asks for a paint.</summary>
-        public void ExpireLayout() => Instances.InvalidateCanvas();
+        /// <summary>The layout is redone before the next paint.</summary>
+        public void ExpireLayout()
+        {
+            m_layoutExpired = true;
+            Instances.InvalidateCanvas();
+        }
 
-        public void PerformLayout() => Layout();
+        /// <summary>
+        /// The canvas calls this for every object before it paints; only an expired layout is done again, since a
+        /// layout resets what the user is doing on a card (the Cyneza cards close an open field editor on layout).
+        /// </summary>
+        public void PerformLayout()
+        {
+            if (!m_layoutExpired) return;
+            m_layoutExpired = false;
+            Layout();
+        }
 
         /// <summary>A plain object is a box of fixed size at its pivot.</summary>
         protected virtual void Layout() => Bounds = new RectangleF(Pivot, new SizeF(140, 20));

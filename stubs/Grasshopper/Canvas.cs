@@ -1,6 +1,7 @@
 // Stand-in for the canvas and editor window of Grasshopper (the visual editor of the CAD system Rhino), which can't be
 // had here. It is not Grasshopper: the canvas is a WinForms control that lays out and paints a document through each
-// object's current attributes, channel by channel (groups, wires, objects, then overlay).
+// object's current attributes, channel by channel (groups, wires, objects, then overlay), and hands the mouse to them
+// and to the interaction under way.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -192,6 +193,8 @@ namespace Grasshopper.GUI.Canvas
     {
         private GH_Document _document;
         private IGH_MouseInteraction _interaction;
+        private IGH_Attributes _captured;
+        private Point? _panFrom;
 
         public delegate void CanvasPostPaintObjectsEventHandler(GH_Canvas sender);
 
@@ -271,6 +274,130 @@ namespace Grasshopper.GUI.Canvas
             foreach (var obj in objects)
                 obj.Attributes.RenderToCanvas(this, channel);
         }
+
+        /// <summary>
+        /// A press goes to the attributes under the cursor, the most recently added first (groups last), until one
+        /// answers; one that captures gets the moves and the release that follow. A right press nobody took opens
+        /// the object's context menu, a left one selects the object. The middle button pans.
+        /// </summary>
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            base.OnMouseDown(e);
+            Focus();
+            _panFrom = e.Button == MouseButtons.Middle ? e.Location : (Point?)null;
+            var ce = new GH_CanvasMouseEvent(Viewport, e);
+            var hit = ObjectsAt(ce.CanvasLocation).ToList();
+            foreach (var obj in hit)
+            {
+                var attributes = obj.Attributes;
+                var response = attributes.RespondToMouseDown(this, ce);
+                if (response == GH_ObjectResponse.Ignore) continue;
+                if (response == GH_ObjectResponse.Capture) _captured = attributes;
+                return;
+            }
+            if (e.Button == MouseButtons.Right)
+            {
+                var owner = hit.FirstOrDefault(o => o.Attributes.IsMenuRegion(ce.CanvasLocation));
+                if (owner == null) return;
+                var menu = new ContextMenuStrip();
+                ((GH_DocumentObject)owner).AppendAdditionalMenuItems(menu);
+                if (menu.Items.Count > 0) menu.Show(this, e.Location);
+            }
+            else if (e.Button == MouseButtons.Left && _document != null)
+            {
+                // Shift adds to the selection; a press on empty canvas clears it.
+                foreach (var obj in _document.Objects)
+                    obj.Attributes.Selected = obj == hit.FirstOrDefault() || (ModifierKeys == Keys.Shift && obj.Attributes.Selected);
+                Invalidate();
+            }
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            if (_panFrom is Point from)
+            {
+                Viewport.Offset = new PointF(Viewport.Offset.X + e.X - from.X, Viewport.Offset.Y + e.Y - from.Y);
+                _panFrom = e.Location;
+                OnViewportChanged();
+                return;
+            }
+            var ce = new GH_CanvasMouseEvent(Viewport, e);
+            if (ToInteraction(i => i.RespondToMouseMove(this, ce))) return;
+            if (_captured != null)
+            {
+                if (_captured.RespondToMouseMove(this, ce) == GH_ObjectResponse.Release) _captured = null;
+                return;
+            }
+            // Every object hears the move (hover states are cleared when the cursor leaves), until one answers.
+            Cursor = Cursors.Default;
+            foreach (var obj in ObjectsAt(null))
+                if (obj.Attributes.RespondToMouseMove(this, ce) != GH_ObjectResponse.Ignore) return;
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            base.OnMouseUp(e);
+            _panFrom = null;
+            var ce = new GH_CanvasMouseEvent(Viewport, e);
+            if (ToInteraction(i => i.RespondToMouseUp(this, ce))) return;
+            if (_captured != null)
+            {
+                var captured = _captured;
+                _captured = null;
+                captured.RespondToMouseUp(this, ce);
+                return;
+            }
+            foreach (var obj in ObjectsAt(ce.CanvasLocation))
+                if (obj.Attributes.RespondToMouseUp(this, ce) != GH_ObjectResponse.Ignore) return;
+        }
+
+        protected override void OnMouseDoubleClick(MouseEventArgs e)
+        {
+            base.OnMouseDoubleClick(e);
+            var ce = new GH_CanvasMouseEvent(Viewport, e);
+            foreach (var obj in ObjectsAt(ce.CanvasLocation))
+                if (obj.Attributes.RespondToMouseDoubleClick(this, ce) != GH_ObjectResponse.Ignore) return;
+        }
+
+        /// <summary>Ctrl+wheel zooms about the cursor; a plain wheel is left to the MouseWheel handlers.</summary>
+        protected override void OnMouseWheel(MouseEventArgs e)
+        {
+            base.OnMouseWheel(e);
+            if (ModifierKeys != Keys.Control) return;
+            var at = Viewport.UnprojectPoint(e.Location);
+            float zoom = Math.Max(0.1f, Math.Min(10f, Viewport.Zoom * (e.Delta > 0 ? 1.25f : 0.8f)));
+            Viewport.Offset = new PointF(e.X - at.X * zoom, e.Y - at.Y * zoom);
+            Viewport.Zoom = zoom;
+        }
+
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            base.OnKeyDown(e);
+            ToInteraction(i => i.RespondToKeyDown(this, e));
+        }
+
+        protected override void OnKeyUp(KeyEventArgs e)
+        {
+            base.OnKeyUp(e);
+            ToInteraction(i => i.RespondToKeyUp(this, e));
+        }
+
+        /// <summary>Hands an event to the active interaction, which ends on Release; true when it took the event.</summary>
+        private bool ToInteraction(Func<IGH_MouseInteraction, GH_ObjectResponse> respond)
+        {
+            var interaction = _interaction;
+            if (interaction == null) return false;
+            var response = respond(interaction);
+            if (response == GH_ObjectResponse.Release && _interaction == interaction) ActiveInteraction = null;
+            return response != GH_ObjectResponse.Ignore;
+        }
+
+        /// <summary>The objects whose attributes are picked at the point (all of them for null), topmost first.</summary>
+        private IEnumerable<IGH_DocumentObject> ObjectsAt(PointF? point) =>
+            _document == null ? Enumerable.Empty<IGH_DocumentObject>()
+            : _document.Objects.Reverse().OrderBy(o => o is GH_Group)
+                .Where(o => point == null || o.Attributes.IsPickRegion(point.Value)).ToList();
     }
 }
 

@@ -753,6 +753,8 @@ namespace Grasshopper.Kernel
                     foreach (var callback in callbacks) callback(this);
                     var visited = new HashSet<IGH_DocumentObject>();
                     foreach (var obj in _objects.ToList()) Solve(obj, visited);
+                    // The canvas is drawn again to show the new data.
+                    Instances.InvalidateCanvas();
                 }
             }
             catch

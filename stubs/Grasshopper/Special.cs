@@ -248,6 +248,8 @@ namespace Grasshopper.Kernel.Special
         /// <summary>The box around the members (laid out before the group), or a small box at the pivot.</summary>
         protected override void Layout()
         {
+            // The box follows its members, so it is laid out again before every paint.
+            m_layoutExpired = true;
             var doc = Owner.OnPingDocument();
             var boxes = Owner.ObjectIDs.Select(id => doc?.FindObject(id, true)).Where(o => o != null)
                 .Select(o => o.Attributes.Bounds).ToList();

@@ -436,8 +436,9 @@ namespace WelteTo.Canvas
             {
                 int line = _editBox.GetLineFromCharIndex(_editBox.SelectionStart);
                 // History recall starts only with the caret on the first line, so the Up key still
-                // moves between lines inside multiline text.
-                if (line == 0 && Comp.History.Count > 0)
+                // moves between lines inside multiline text. The first line is numbered as the box
+                // numbers it (Mono's TextBox counts lines from 1).
+                if (line == _editBox.GetLineFromCharIndex(0) && Comp.History.Count > 0)
                 {
                     e.Handled = true;
                     e.SuppressKeyPress = true;

@@ -1134,9 +1134,10 @@ namespace WelteTo.Canvas
         private void OnSinkLostFocus(object sender, EventArgs e)
         {
             // The commit is posted rather than run inside the focus event, because the commit
-            // disposes the very control raising the event.
+            // disposes the very control raising the event. It commits only the field that lost
+            // focus: a click on another field has opened that field's editor by the time it runs.
             if (_canvas != null && !_canvas.IsDisposed)
-                _canvas.BeginInvoke(new System.Action(CommitEdit));
+                _canvas.BeginInvoke(new System.Action(() => { if (sender == _focusSink) CommitEdit(); }));
         }
 
         private void CommitEdit()

@@ -33,7 +33,6 @@ internal static class CynezaWorkflowPickerPopup
 
         var popup = new ToolStripDropDown { Padding = Padding.Empty, BackColor = list.BackColor };
         popup.Items.Add(new ToolStripControlHost(list) { AutoSize = false, Size = list.Size, Margin = Padding.Empty, Padding = Padding.Empty });
-        popup.Closed += (_, _) => popup.Dispose();
 
         void Pick(int index)
         {
