@@ -35,8 +35,8 @@ internal static class Program
         var select = Place(doc, "Cyneza Select Workflow", 470, 20);
         var prompt = Place(doc, "Cyneza Prompt Input", 470, 200);
         var run = Place(doc, "Cyneza Run", 920, 20);
-        var display = Place(doc, "Cyneza Display", 920, 260);
-        var solver = Place(doc, "Cyneza Solver", 920, 560);
+        var display = Place(doc, "Cyneza Display", 920, 560);
+        var solver = Place(doc, "Cyneza Solver", 20, 330);
         var width = Place(doc, "Number Slider", 470, 480);
         var height = Place(doc, "Number Slider", 470, 530);
         var status = Place(doc, "Panel", 1370, 20);
