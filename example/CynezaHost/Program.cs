@@ -33,19 +33,26 @@ internal static class Program
         var doc = new GH_Document();
         var account = Place(doc, "Cyneza Account", 20, 20);
         var select = Place(doc, "Cyneza Select Workflow", 470, 20);
+        var runToggle = Place(doc, "Boolean Toggle", 470, 130);
         var prompt = Place(doc, "Cyneza Prompt Input", 470, 200);
         var run = Place(doc, "Cyneza Run", 920, 20);
         var display = Place(doc, "Cyneza Display", 920, 560);
-        var solver = Place(doc, "Cyneza Solver", 20, 330);
-        var width = Place(doc, "Number Slider", 470, 480);
-        var height = Place(doc, "Number Slider", 470, 530);
         var status = Place(doc, "Panel", 1370, 20);
+        var goal = Place(doc, "Panel", 20, 300);
+        var solverToggle = Place(doc, "Boolean Toggle", 20, 420);
+        var width = Place(doc, "Number Slider", 20, 470);
+        var height = Place(doc, "Number Slider", 20, 520);
+        var solver = Place(doc, "Cyneza Solver", 470, 420);
+        var groupName = Place(doc, "Panel", 20, 600);
+        var graphToggle = Place(doc, "Boolean Toggle", 20, 710);
         var graph = Place(doc, "Cyneza Graph", 20, 760);
-        var groupSlider = Place(doc, "Number Slider", 490, 680);
-        var groupPanel = Place(doc, "Panel", 490, 730);
+        var groupSlider = Place(doc, "Number Slider", 490, 660);
+        var groupPanel = Place(doc, "Panel", 490, 710);
         width.NickName = "Width";
         height.NickName = "Height";
         groupSlider.NickName = "Depth";
+        ((GH_Panel)goal).UserText = "Width 8 Height 2";
+        ((GH_Panel)groupName).UserText = "Massing";
         ((GH_Panel)groupPanel).UserText = "Depth in metres";
         foreach (var slider in new[] { width, height, groupSlider }.Cast<GH_NumberSlider>())
         {
@@ -58,15 +65,18 @@ internal static class Program
         group.ObjectIDs.Add(groupPanel.InstanceGuid);
         doc.AddObject(group, false);
 
+        // Toggles flip on a double-click; the sliders are bound to the Solver by a drag from its Parameters pill.
         Wire(account, 0, select, 0);
         Wire(select, 0, run, 0);
         Wire(prompt, 0, run, 1);
-        Wire(select, 0, solver, 0);
+        Wire(runToggle, 0, run, 4);
         Wire(run, 0, display, 0);
         Wire(run, 1, status, 0);
-        var groupName = Place(doc, "Panel", 20, 600);
-        ((GH_Panel)groupName).UserText = "Massing";
+        Wire(select, 0, solver, 0);
+        Wire(goal, 0, solver, 1);
+        Wire(solverToggle, 0, solver, 4);
         Wire(groupName, 0, graph, 0);
+        Wire(graphToggle, 0, graph, 1);
 
         Instances.ActiveCanvas.Document = doc;
         Instances.ActiveCanvas.Viewport.Zoom = 0.75f;

@@ -220,5 +220,14 @@ namespace Grasshopper.Kernel.Attributes
 
         public override bool HasInputGrip => _hasInputGrip;
         public override bool HasOutputGrip => true;
+
+        /// <summary>A double-click flips a toggle, which then solves anew.</summary>
+        public override GH_ObjectResponse RespondToMouseDoubleClick(GH_Canvas sender, GH_CanvasMouseEvent e)
+        {
+            if (!(Owner is Special.GH_BooleanToggle toggle)) return GH_ObjectResponse.Ignore;
+            toggle.Value = !toggle.Value;
+            toggle.ExpireSolution(true);
+            return GH_ObjectResponse.Handled;
+        }
     }
 }

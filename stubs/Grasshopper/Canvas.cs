@@ -249,6 +249,8 @@ namespace Grasshopper.GUI.Canvas
         {
             base.OnPaint(e);
             if (_document == null) return;
+            // A paint can start inside another (a Refresh from a card); the outer one keeps its graphics.
+            var outer = Graphics;
             Graphics = e.Graphics;
             try
             {
@@ -264,7 +266,7 @@ namespace Grasshopper.GUI.Canvas
             }
             finally
             {
-                Graphics = null;
+                Graphics = outer;
             }
         }
 
@@ -389,7 +391,11 @@ namespace Grasshopper.GUI.Canvas
             var interaction = _interaction;
             if (interaction == null) return false;
             var response = respond(interaction);
-            if (response == GH_ObjectResponse.Release && _interaction == interaction) ActiveInteraction = null;
+            if (response == GH_ObjectResponse.Release && _interaction == interaction)
+            {
+                ActiveInteraction = null;
+                Invalidate();
+            }
             return response != GH_ObjectResponse.Ignore;
         }
 

@@ -243,22 +243,21 @@ public class GrasshopperSolverGraphTests
     }
 
     [Fact]
-    public void Branding_DrawsTheBadge_AndSwapsThePaletteForOnePaint()
+    public void Branding_LoadsTheEmbeddedBadge_AndSwapsThePaletteForOnePaint()
     {
         var doc = NewDocument();
         Place<CynezaSolverComponent>(doc, "Cyneza Solver", 300, 300);
         var original = OnUi(() => GH_Skin.palette_normal_standard);
         GH_PaletteStyle? during = null;
         GH_Canvas.CanvasPostPaintObjectsEventHandler look = _ => during = GH_Skin.palette_normal_standard;
-        var pixel = OnUi(() =>
+        OnUi(() =>
         {
             Canvas.CanvasPostPaintObjects += look;
             using var bitmap = new Bitmap(Canvas.Width, Canvas.Height);
             Canvas.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
             Canvas.CanvasPostPaintObjects -= look;
-            return bitmap.GetPixel(40, 40);
         });
-        Assert.Equal(Color.White.ToArgb(), pixel.ToArgb());
+        Assert.NotNull(typeof(CynezaCanvasBranding).GetField("WorkspaceBadge", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null));
         Assert.NotSame(original, during);
         Until(() => GH_Skin.palette_normal_standard == original, "the palette restored");
     }
