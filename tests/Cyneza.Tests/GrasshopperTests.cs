@@ -13,7 +13,7 @@ public class GrasshopperTests
             .Params.Output[0].VolatileData.AllData(true).Single()).Value.WorkflowId;
 
     [Fact]
-    public void SelectWorkflow_KeepsTheChosenWorkflowById_ThroughAReorderAndAReopen()
+    public void SelectWorkflow_KeepsTheChosenWorkflowById_ThroughAReorderAndAReopen_WithEachComponentsState()
     {
         _ = ServiceStandIn.BaseUrl;
         var account = new CynezaAccountComponent();
@@ -23,6 +23,14 @@ public class GrasshopperTests
         var doc = new GH_Document();
         doc.AddObject(account, false);
         doc.AddObject(select, false);
+        var solver = new CynezaSolverComponent { IterSteps = 3 };
+        var slider = new Grasshopper.Kernel.Special.GH_NumberSlider();
+        solver.AddBoundSlider(slider.InstanceGuid);
+        var input = new CynezaInputComponent { CurrentMessage = "taller" };
+        doc.AddObject(solver, false);
+        doc.AddObject(slider, false);
+        doc.AddObject(input, false);
+        input.Send();
         select.Params.Input[0].AddSource(account.Params.Output[0]);
         doc.NewSolution(false);
         Assert.Equal("wf-a", Chosen(doc));
@@ -50,5 +58,9 @@ public class GrasshopperTests
         reopened.NewSolution(false);
         Assert.Equal("wf-b", Chosen(reopened));
         Assert.Equal(new[] { "wf-b", "wf-c", "wf-a" }, reopened.Objects.OfType<CynezaAccountComponent>().Single().WorkflowIds);
+        var solverBack = reopened.Objects.OfType<CynezaSolverComponent>().Single();
+        Assert.Equal(3, solverBack.IterSteps);
+        Assert.Equal(new[] { slider.InstanceGuid }, solverBack.BoundSliderGuids);
+        Assert.Equal(new[] { "taller" }, reopened.Objects.OfType<CynezaInputComponent>().Single().History);
     }
 }
