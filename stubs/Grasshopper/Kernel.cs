@@ -527,6 +527,15 @@ namespace Grasshopper.Kernel
                 _params.Add(parameter);
                 return _params.Count - 1;
             }
+
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) =>
+                Add(new Param_Number(), name, nickname, access);
+
+            public int AddParameter(IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access) =>
+                Add(parameter, name, nickname, access);
+
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
+                Add(new Param_String(), name, nickname, access);
         }
 
         public class GH_InputParamManager : GH_ParamManager
@@ -539,15 +548,6 @@ namespace Grasshopper.Kernel
                 parameter.SetPersistentData(@default);
                 return Add(parameter, name, nickname, access);
             }
-
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                Add(new Param_Number(), name, nickname, access);
-
-            public int AddParameter(IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access) =>
-                Add(parameter, name, nickname, access);
-
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                Add(new Param_String(), name, nickname, access);
 
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default)
             {
@@ -563,15 +563,6 @@ namespace Grasshopper.Kernel
 
             public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) =>
                 Add(new Param_Boolean(), name, nickname, access);
-
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                Add(new Param_Number(), name, nickname, access);
-
-            public int AddParameter(IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access) =>
-                Add(parameter, name, nickname, access);
-
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                Add(new Param_String(), name, nickname, access);
         }
     }
 
