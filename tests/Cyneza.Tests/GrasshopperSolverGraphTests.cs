@@ -205,12 +205,14 @@ public class GrasshopperSolverGraphTests
         var number = OnUi(() => doc.Objects.OfType<IGH_Param>().Single(p => p.Name == "Number"));
         Assert.Equal(new IGH_Param[] { depth }, OnUi(() => number.Sources.ToList()));
         Assert.Equal(new[] { depth.InstanceGuid, number.InstanceGuid }, OnUi(() => group.ObjectIDs.ToList()));
+        Assert.Equal("True", Out(graph, 1));
 
         // A second proposal (Depth 2) is rejected: the document stays as it is.
         var again = JsonNode.Parse(Out(graph, 0))!;
         again["components"]!.AsArray().First(c => (string?)c!["nickName"] == "Depth")!["value"] = 2;
         OnUi(() => { changes.UserText = again.ToJsonString(); changes.ExpireSolution(true); });
         Assert.True(OnUi(() => graph.IsInReviewMode));
+        Assert.Equal("False", Out(graph, 1));
         Click(Mid(graph, "_vgraphRejectBounds"));
         Assert.False(OnUi(() => graph.IsInReviewMode));
         Assert.Equal(7m, depth.CurrentValue);
@@ -247,7 +249,8 @@ public class GrasshopperSolverGraphTests
     {
         var doc = NewDocument();
         Place<CynezaSolverComponent>(doc, "Cyneza Solver", 300, 300);
-        var original = OnUi(() => GH_Skin.palette_normal_standard);
+        // A paint still pending from an earlier test may have swapped the palette; the saved one is then the original.
+        var original = OnUi(() => (GH_PaletteStyle?)typeof(CynezaSkinOverride).GetField("_savedStandard", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null) ?? GH_Skin.palette_normal_standard);
         GH_PaletteStyle? during = null;
         GH_Canvas.CanvasPostPaintObjectsEventHandler look = _ => during = GH_Skin.palette_normal_standard;
         OnUi(() =>

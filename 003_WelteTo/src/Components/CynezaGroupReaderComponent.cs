@@ -81,6 +81,9 @@ public class CynezaGroupReaderComponent : GH_Component
         // next solve.
         bool shouldRead = run && !_runWasTrue;
         _runWasTrue = run;
+        // A read that Run starts clears Applied; the re-read that Accept forces keeps it.
+        if (shouldRead)
+            _changesApplied = false;
 
         // After Accept, re-read the group so the snapshot reflects the new state
         if (_forceReread && !string.IsNullOrWhiteSpace(groupName))
@@ -96,14 +99,13 @@ public class CynezaGroupReaderComponent : GH_Component
             _reviewMode = false;
             _pendingDiff = null;
             _lastProcessedChanges = null;
-            _changesApplied = false;
 
             // When the read fails, the snapshot becomes null. The next Changes diff is then
             // skipped until a later read succeeds.
             var json = ReadGroupGraph(groupName.Trim());
             _originalSnapshot = json;
             DA.SetData(0, json ?? "");
-            DA.SetData(1, false);
+            DA.SetData(1, _changesApplied);
             Attributes?.ExpireLayout();
             return;
         }
