@@ -206,6 +206,9 @@ public class GrasshopperJobTests
         Click(display, "_displayShowInFolderBounds");
         Until(() => File.Exists(log), "explorer.exe");
         Assert.Equal("/select," + image, File.ReadAllText(log).Trim());
+        // Save As opens in the document's folder, an empty one: Mono making thumbnails of the images
+        // in the image's own folder races the Save press and can deadlock the dialog.
+        doc.FilePath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, "test.gh");
         var saveAs = Task.Run(() => Until(() => SaveAs(Path.GetFileName(image), copy), "Save As"));
         Click(display, "_displayDownloadBounds");
         saveAs.Wait();
