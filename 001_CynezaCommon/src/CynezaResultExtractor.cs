@@ -42,7 +42,7 @@ namespace Cyneza.Common
             { ".glb", ".gltf", ".obj", ".3dm", ".stl" };
         /// <summary>JSON property names that often hold image URLs (used when URL path has no extension).</summary>
         private static readonly HashSet<string> ImageKeyHints = new(StringComparer.OrdinalIgnoreCase)
-            { "image", "img", "thumbnail", "thumb", "preview", "photo", "picture", "screenshot", "render", "output_image", "outputimage", "image_url", "imageurl", "image_uri", "src" };
+            { "image", "images", "img", "thumbnail", "thumb", "preview", "photo", "picture", "screenshot", "render", "output_image", "outputimage", "image_url", "imageurl", "image_uri", "src" };
         private static readonly HashSet<string> VideoKeyHints = new(StringComparer.OrdinalIgnoreCase)
             { "video", "clip", "mp4", "webm", "movie", "animation" };
         private static readonly HashSet<string> ModelKeyHints = new(StringComparer.OrdinalIgnoreCase)
@@ -581,7 +581,7 @@ namespace Cyneza.Common
                         {
                             // For array items propertyName is the key of the enclosing property,
                             // so every element of "images": [...] is checked against the hints for
-                            // "images". That word is not in ImageKeyHints.
+                            // "images".
                             var key = propertyName;
                             if (ImageKeyHints.Contains(key) && string.IsNullOrEmpty(imageUrlOrBase64))
                                 imageUrlOrBase64 = s;
@@ -702,10 +702,15 @@ namespace Cyneza.Common
                 var comma = urlOrBase64.IndexOf(',');
                 var base64Part = comma >= 0 ? urlOrBase64.Substring(comma + 1) : urlOrBase64;
                 var ext = ".bin";
-                // The extension comes from the prefix, not the real MIME subtype. For example,
-                // "data:image/jpeg;base64,..." is saved as ".png". Other "data:" types keep
-                // ".bin".
-                if (urlOrBase64.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase)) ext = ".png";
+                // An image takes its MIME subtype as extension when that is a known image
+                // extension, e.g. "data:image/jpeg;base64,..." is saved as ".jpeg", else ".png".
+                // Other "data:" types keep ".bin".
+                if (urlOrBase64.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase))
+                {
+                    var end = urlOrBase64.IndexOfAny(new[] { ';', ',' });
+                    var subtype = end > 11 ? "." + urlOrBase64.Substring(11, end - 11) : "";
+                    ext = ImageExtensions.Contains(subtype) ? subtype : ".png";
+                }
                 else if (urlOrBase64.StartsWith("data:video/", StringComparison.OrdinalIgnoreCase)) ext = ".mp4";
                 else if (urlOrBase64.StartsWith("/9j/")) ext = ".jpg";
                 else if (urlOrBase64.StartsWith("iVBOR")) ext = ".png";
@@ -757,11 +762,11 @@ namespace Cyneza.Common
                 // Every format ImageSharp can read is re-encoded to PNG, so System.Drawing only
                 // ever decodes PNG here.
                 using var img = Image.Load(bytes);
-                using var pngMs = new MemoryStream();
+                // pngMs is not disposed: GDI+ reads the Bitmap's stream for as long as the Bitmap
+                // lives.
+                var pngMs = new MemoryStream();
                 img.Save(pngMs, new PngEncoder());
                 pngMs.Position = 0;
-                // The Bitmap is built from pngMs, which is disposed when this method returns. Its
-                // pixels are expected to stay usable after that.
                 return new Bitmap(pngMs);
             }
             catch
@@ -779,7 +784,8 @@ namespace Cyneza.Common
             // bytes directly.
             try
             {
-                using var ms = new MemoryStream(bytes, 0, bytes.Length, writable: false);
+                // Left open for the Bitmap's lifetime, as above.
+                var ms = new MemoryStream(bytes, 0, bytes.Length, writable: false);
                 return new Bitmap(ms);
             }
             catch

@@ -162,20 +162,36 @@ public class GrasshopperJobTests
         var (doc, account, _, run) = AccountSelectRun();
         var prompt = Place<CynezaInputComponent>(doc, "Cyneza Prompt Input", 520, 200);
         var display = Place<CynezaDisplayComponent>(doc, "Cyneza Display", 520, 420);
+        var held = Place<GH_BooleanToggle>(doc, "Boolean Toggle", 1000, 200);
         Wire(prompt, 0, run, 1);
         Wire(run, 0, display, 0);
+        Wire(held, 0, run, 4);
         Assert.Null(account.SignInAsync(ServiceStandIn.Email, ServiceStandIn.Password).Result);
         OnUi(() => account.ExpireSolution(true));
+        // Run held True after an earlier run: a send from the prompt still runs once more.
+        OnUi(() => { held.Value = true; held.ExpireSolution(true); });
+        Until(() => run.HasLastResult && !run.IsExecuting, "the run Run started");
+        Paint();
+
+        // The field grows with its text, and the editor's panel with it; Esc puts back the text it started from.
+        Click(prompt, "_inputBounds");
+        var box = Box();
+        OnUi(() => box.Text = "one\ntwo\nthree\nfour\nfive");
+        var field = OnUi(() => Canvas.Viewport.ProjectRectangle((RectangleF)typeof(WelteTo.Canvas.CynezaChatAttributes).GetField("_inputBounds", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(prompt.Attributes)!));
+        Assert.Equal((int)field.Height, OnUi(() => box.Parent.Height));
+        Assert.True(field.Height > 18);
+        Type(box, "", Keys.Escape);
+        Assert.Equal("", prompt.CurrentMessage);
         Paint();
 
         int before = Executions("result.png");
         Click(prompt, "_inputBounds");
-        var box = Box();
+        box = Box();
         OnUi(() => box.Text = "a red cube");
         Type(box, "", Keys.Shift | Keys.Enter);
         Assert.Empty(prompt.History);
         Type(box, "", Keys.Enter);
-        Until(() => run.HasLastResult && !run.IsExecuting, "the run the prompt started");
+        Until(() => !run.IsExecuting && run.LastResult.Contains("a red cube"), "the run the prompt started");
         Thread.Sleep(300);
         Assert.Equal(before + 1, Executions("result.png"));
         Assert.Equal("OK (200)", Out(run, 1));

@@ -37,7 +37,7 @@ namespace WelteTo.Canvas
         /// <summary>Y of the text block below the badge.</summary>
         internal static float StackedCornerTextY => UpdateHintBelowBadgeY;
 
-        /// <summary>Update pill row Y — badge occupies top-left until a Cyneza object exists.</summary>
+        /// <summary>Update pill row Y — badge occupies top-left while a Cyneza object exists (their attributes paint it).</summary>
         internal static float GetUpdateHintY(GH_Canvas canvas) =>
             DocumentContainsCynezaObjects(ResolveDocument(canvas))
                 ? UpdateHintBelowBadgeY
@@ -58,8 +58,9 @@ namespace WelteTo.Canvas
                 if (stream is null)
                     return null;
                 // Copies the resource into a memory stream the Bitmap owns, because the resource
-                // stream is disposed at the end of this method.
-                using var ms = new MemoryStream();
+                // stream is disposed at the end of this method; the copy stays open, as GDI+ reads it
+                // for as long as the Bitmap lives.
+                var ms = new MemoryStream();
                 stream.CopyTo(ms);
                 ms.Position = 0;
                 return new Bitmap(ms);
@@ -127,9 +128,9 @@ namespace WelteTo.Canvas
             if (badge is null)
                 return;
 
+            Graphics g = canvas.Graphics;
             try
             {
-                Graphics g = canvas.Graphics;
                 // Clearing the transform anchors the badge in window pixels, so panning and
                 // zooming never move or scale it.
                 g.ResetTransform();
@@ -147,15 +148,17 @@ namespace WelteTo.Canvas
                 float y = CornerMarginPx;
 
                 g.DrawImage(badge, x, y, w, h);
-
-                // Restores the viewport projection that was cleared above, so everything
-                // Grasshopper draws after the badge is again in canvas coordinates rather than
-                // window pixels.
-                canvas.Viewport.ApplyProjection(g);
             }
             catch
             {
                 // Branding is best-effort; avoid interfering with canvas painting if graphics state fails.
+            }
+            finally
+            {
+                // Restores the viewport projection that was cleared above, also when drawing failed,
+                // so everything Grasshopper draws after the badge is again in canvas coordinates
+                // rather than window pixels.
+                canvas.Viewport.ApplyProjection(g);
             }
         }
 

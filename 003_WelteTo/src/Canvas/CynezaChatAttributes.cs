@@ -59,6 +59,7 @@ namespace WelteTo.Canvas
         private System.Windows.Forms.TextBox _editBox;
         private System.Windows.Forms.VScrollBar _editScroll;
         private GH_Canvas _editCanvas;
+        private string _editStartMessage;
         private const int ScrollBarW = 12;
         // ── Helpers ───────────────────────────────────────────────
 
@@ -250,6 +251,7 @@ namespace WelteTo.Canvas
 
             _editing = true;
             _editCanvas = canvas;
+            _editStartMessage = Comp.CurrentMessage;
             // The TextBox sits on the canvas control in screen pixels, so the input rectangle is
             // projected from canvas space with the current zoom and pan; a later pan or zoom would
             // leave it misplaced, which is why a viewport change commits the edit.
@@ -474,8 +476,10 @@ namespace WelteTo.Canvas
             // Sync text back to the component's model
             Comp.CurrentMessage = _editBox.Text;
 
-            // Force GH layout so the component body grows to fit the new height
+            // Force GH layout so the component body grows to fit the new height, now, so the panel
+            // below is sized from the new input bounds
             ExpireLayout();
+            PerformLayout();
 
             // Resize panel to fit updated wrapped content in viewport space
             if (_editCanvas != null)
@@ -520,7 +524,11 @@ namespace WelteTo.Canvas
 
         private void CancelEdit()
         {
+            // Every keystroke was already written to the model; cancelling puts back the message
+            // the edit started from.
+            Comp.CurrentMessage = _editStartMessage;
             RemoveEditBox();
+            ExpireLayout();
         }
 
         private void RemoveEditBox()
@@ -552,6 +560,8 @@ namespace WelteTo.Canvas
                 _editPanel = null;
             }
 
+            // Disposing the text box leaves the font it was given.
+            _editBox?.Font.Dispose();
             _editBox = null;
             _editScroll = null;
 

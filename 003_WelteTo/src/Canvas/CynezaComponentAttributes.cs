@@ -729,7 +729,11 @@ namespace WelteTo.Canvas
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        // A copy that could not be written is told, not passed over as saved.
+                        MessageBox.Show(ex.Message, "Download");
+                    }
                     return GH_ObjectResponse.Handled; // swallow — don't open preview card
                 }
             }

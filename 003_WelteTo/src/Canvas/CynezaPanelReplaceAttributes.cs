@@ -60,6 +60,13 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
         if (sender is not GH_Canvas canvas)
             return;
 
+        // Attributes that were replaced, or whose panel left the document, let go of the canvas.
+        if (Owner.Attributes != this || Owner.OnPingDocument() == null)
+        {
+            EnsureWheelSubscription(null);
+            return;
+        }
+
         // Ctrl+wheel stays with the canvas (zoom).
         if (System.Windows.Forms.Control.ModifierKeys == System.Windows.Forms.Keys.Control)
             return;
@@ -126,6 +133,8 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
         // result overwrites _contentHeight, so layout and drawing agree only while both measure
         // with the same font and width.
         MeasureBodyContent(out _, out float contentH, bodyW);
+        // Overflowing text is drawn beside the bar, as in the paint code, so it is measured there.
+        if (contentH > bodyH) MeasureBodyContent(out _, out contentH, bodyW - ScrollBarWidth - 2f);
         _contentHeight = contentH;
         maxScroll = Math.Max(0f, contentH - bodyH);
         // Returning false when nothing overflows turns off every scroll hit-test, so clicks fall
@@ -587,10 +596,14 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
             if (_scrollY > maxScroll) _scrollY = maxScroll;
 
             bool showScrollBar = maxScroll > 0;
-            // When the bar is shown the text narrows by the bar width plus 2, but the height used
-            // for scrolling was measured at the full body width, so long lines can wrap once more
-            // than the measurement allows for.
+            // When the bar is shown the text narrows by the bar width plus 2, so the height used
+            // for scrolling is measured again at that width, where long lines can wrap once more.
             float textWidth = showScrollBar ? bodyW - ScrollBarWidth - 2f : bodyW;
+            if (showScrollBar)
+            {
+                _contentHeight = g.MeasureString(content, CynezaDrawing.PanelBodyFont, (int)textWidth).Height;
+                maxScroll = Math.Max(0f, _contentHeight - bodyH);
+            }
             var clipRect = new RectangleF(bodyX, bodyY, bodyW, bodyH);
             var oldClip = g.Clip;
             g.SetClip(clipRect);
@@ -669,10 +682,10 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
                 foreach (var item in data.AllData(true))
                 {
                     if (item == null) continue;
+                    if (count >= 20) { sb.Append("\n…"); break; }
                     if (count > 0) sb.Append("\n");
                     sb.Append(item.ToString());
                     count++;
-                    if (count >= 20) { sb.Append("\n…"); break; }
                 }
                 if (sb.Length > 0) return sb.ToString();
             }

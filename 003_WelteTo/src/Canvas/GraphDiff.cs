@@ -193,7 +193,8 @@ internal class GraphDiff
         }
         catch
         {
-            // Parse error — return empty diff
+            // Parse error — return empty diff, not the part parsed so far
+            return new GraphDiff();
         }
 
         return diff;
@@ -344,6 +345,9 @@ internal class GraphDiff
                 // item's Expression, while the display strings use item Name.
                 if (prop.VlItems[i].Selected) newSelected.Add(prop.VlItems[i].Value);
             }
+            // The new selection, like the display below, also holds items beyond the compared range.
+            for (int i = n; i < prop.VlItems.Count; i++)
+                if (prop.VlItems[i].Selected) newSelected.Add(prop.VlItems[i].Value);
             if (changed)
             {
                 // The displays are built from all items, including ones beyond the compared range.
@@ -672,11 +676,11 @@ internal class GraphDiff
     /// </summary>
     private bool TryResolveGuid(string idOrTempId, out System.Guid guid)
     {
-        // Try as a plain Guid first (existing components)
-        if (System.Guid.TryParse(idOrTempId, out guid))
-            return true;
-        // Try as a tempId from an addition
+        // Try as a tempId from an addition first, since an added component's key may itself be a Guid
         if (CreatedComponentMap.TryGetValue(idOrTempId, out guid))
+            return true;
+        // Then as a plain Guid (existing components)
+        if (System.Guid.TryParse(idOrTempId, out guid))
             return true;
         guid = System.Guid.Empty;
         return false;

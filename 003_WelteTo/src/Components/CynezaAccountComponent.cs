@@ -372,8 +372,7 @@ namespace WelteTo.Components
         }
 
         /// <summary>
-        /// Empty entries are dropped on load, so the names list can end up shorter than the ids.
-        /// SolveInstance then falls back to the id.
+        /// Empty names are kept on load, so each name stays beside its id; empty ids are dropped.
         /// </summary>
         public override bool Read(GH_IO.Serialization.GH_IReader reader)
         {
@@ -382,7 +381,7 @@ namespace WelteTo.Components
             {
                 var raw = reader.GetString("cyneza_wfNames");
                 WorkflowNames.Clear();
-                if (!string.IsNullOrEmpty(raw)) WorkflowNames.AddRange(raw.Split('\n').Where(s => !string.IsNullOrEmpty(s)));
+                if (!string.IsNullOrEmpty(raw)) WorkflowNames.AddRange(raw.Split('\n'));
             }
             if (reader.ItemExists("cyneza_wfIds"))
             {

@@ -295,11 +295,12 @@ namespace WelteTo.Components
             DA.GetData(4, ref run);
 
             var wf = workflowGoo.Value;
-            // A prompt-input request forces a run even when the Run input is False, and is cleared
-            // so it applies to one solve only.
+            // A prompt-input request forces a run even when the Run input is False or held True
+            // after an earlier run, and is cleared so it applies to one solve only.
             if (_runRequestedByPromptInput)
             {
                 run = true;
+                _runWasTrue = false;
                 _runRequestedByPromptInput = false;
             }
             if (!run)
@@ -509,12 +510,14 @@ namespace WelteTo.Components
             if (allFiles.Count > 0)
             {
                 var filesToSend = new List<string>();
+                int otherFiles = 0;
                 foreach (var o in allFiles)
                 {
                     // Viewport entries are recognized by the "viewport_" name prefix and kept out
                     // of "files", since they are already sent as "viewport".
                     if (o.TryGetValue("name", out var nameVal) && nameVal is string s && s.StartsWith("viewport_", StringComparison.OrdinalIgnoreCase))
                         continue;
+                    otherFiles++;
                     if (o.TryGetValue("url", out var urlVal) && urlVal is string urlStr && !string.IsNullOrEmpty(urlStr))
                         filesToSend.Add(urlStr);
                 }
@@ -524,7 +527,7 @@ namespace WelteTo.Components
                     inputs["files"] = filesToSend[0];
                 else if (filesToSend.Count > 1)
                     inputs["files"] = filesToSend;
-                else
+                else if (otherFiles > 0)
                     inputs["files"] = allFiles; // no URL-only entries: send full list for backend compatibility
             }
             return JsonSerializer.Serialize(inputs);

@@ -53,6 +53,7 @@ public class CynezaSelectWorkflowComponent : GH_Component
         {
             _workflowNames.Clear();
             _workflowIds.Clear();
+            Message = $"{_workflowNames.Count} workflow(s)";
             // Downstream nodes always receive an item, an empty workflow, rather than nothing.
             DA.SetData(0, new GH_CynezaWorkflow(new WelteTo.Types.CynezaWorkflow("", "", "", "")));
             return;

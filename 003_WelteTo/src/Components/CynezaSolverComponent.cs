@@ -477,7 +477,28 @@ public class CynezaSolverComponent : GH_Component
                 editor.BeginInvoke(applyResult);
             else
                 applyResult();
-        });
+        }).ContinueWith(t =>
+        {
+            // A step that failed before its result was applied ends the run with its error, so
+            // later runs are not refused as busy.
+            Action applyFault = () =>
+            {
+                comp._lastSuccess = false;
+                comp._lastResult = "";
+                comp._lastSuggestedValues = [];
+                comp._lastStatusCode = 0;
+                comp._lastError = t.Exception?.GetBaseException().Message ?? "";
+                comp._hasLastResult = true;
+                comp._iterationState = IterState.Idle;
+                comp._isExecuting = false;
+                comp.ExpireSolution(true);
+            };
+            var editor = Grasshopper.Instances.DocumentEditor;
+            if (editor != null && !editor.IsDisposed)
+                editor.BeginInvoke(applyFault);
+            else
+                applyFault();
+        }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
     internal void UndoLastRun()
@@ -485,7 +506,6 @@ public class CynezaSolverComponent : GH_Component
         // One-shot: the snapshot is dropped after use, so a second undo does nothing until the
         // next run.
         if (!_hasPreRunValues || _preRunValues.Count == 0) return;
-        _isExecuting = false;
         ApplySuggestedValuesToSliders(_preRunValues);
         _hasPreRunValues = false;
         _hasLastResult = false;
@@ -657,13 +677,14 @@ public class CynezaSolverComponent : GH_Component
             // Skip viewport_* entries; the viewport is already sent via inputs.viewport.
             // Without any URLs, the full file entries are sent instead.
             var urlOnly = new List<string>();
+            var otherFiles = 0;
             foreach (var e in files)
             {
                 // Viewport entries are excluded from URL collapsing because inputs.viewport
-                // already carries the first one. If only viewports exist, the full entry list,
-                // including viewports, is sent instead.
+                // already carries the first one. If only viewports exist, no files are sent.
                 if (e.TryGetValue("name", out var n) && n is string ns && ns.StartsWith("viewport_", StringComparison.OrdinalIgnoreCase))
                     continue;
+                otherFiles++;
                 if (e.TryGetValue("url", out var u) && u is string us && !string.IsNullOrEmpty(us))
                     urlOnly.Add(us);
             }
@@ -673,7 +694,7 @@ public class CynezaSolverComponent : GH_Component
                 inputs["files"] = urlOnly[0];
             else if (urlOnly.Count > 1)
                 inputs["files"] = urlOnly;
-            else
+            else if (otherFiles > 0)
                 inputs["files"] = files;
         }
 
@@ -718,21 +739,15 @@ public class CynezaSolverComponent : GH_Component
         doc.Enabled = false;
         try
         {
-            // This only stays aligned while GetBoundSliderInfos found every bound slider. That
-            // method skips missing sliders, so a missing slider in the middle shifts the order of
-            // the names that were sent.
+            // The suggested values are indexed by position among the live bound sliders, as
+            // GetBoundSliderInfos built the request and the undo snapshot: it skips missing
+            // sliders, so a missing slider consumes no index here either.
             var index = 0;
             foreach (var guid in _boundSliderGuids)
             {
-                // The suggested values are indexed by position in _boundSliderGuids. A missing
-                // slider still consumes its index, so later values stay aligned with the slider
-                // order used when the request was built.
                 if (index >= suggested.Count) break;
                 if (doc.FindObject(guid, true) is not GH_NumberSlider numSlider)
-                {
-                    index++;
                     continue;
-                }
 
                 var v = suggested[index];
                 var min = (double)numSlider.Slider.Minimum;
@@ -1162,7 +1177,7 @@ public class CynezaSolverComponent : GH_Component
 
         for (var i = 0; i < parameterKeys.Count; i++)
         {
-            if (TryGetPropertyCaseInsensitive(paramsEl, parameterKeys[i], out var el) && el.TryGetDouble(out var d))
+            if (TryGetPropertyCaseInsensitive(paramsEl, parameterKeys[i], out var el) && el.ValueKind == JsonValueKind.Number && el.TryGetDouble(out var d))
                 ordered.Add(d);
             else
                 ordered.Add(double.NaN);
