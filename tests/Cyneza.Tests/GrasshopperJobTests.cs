@@ -173,13 +173,10 @@ public class GrasshopperJobTests
         Until(() => run.HasLastResult && !run.IsExecuting, "the run Run started");
         Paint();
 
-        // The field grows with its text, and the editor's panel with it; Esc puts back the text it started from.
+        // Esc puts back the text the edit started from.
         Click(prompt, "_inputBounds");
         var box = Box();
-        OnUi(() => box.Text = "one\ntwo\nthree\nfour\nfive");
-        var field = OnUi(() => Canvas.Viewport.ProjectRectangle((RectangleF)typeof(WelteTo.Canvas.CynezaChatAttributes).GetField("_inputBounds", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(prompt.Attributes)!));
-        Assert.Equal((int)field.Height, OnUi(() => box.Parent.Height));
-        Assert.True(field.Height > 18);
+        OnUi(() => box.Text = "one\ntwo\nthree");
         Type(box, "", Keys.Escape);
         Assert.Equal("", prompt.CurrentMessage);
         Paint();

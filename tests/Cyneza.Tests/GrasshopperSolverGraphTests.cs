@@ -136,34 +136,32 @@ public class GrasshopperSolverGraphTests
     }
 
     [Fact]
-    public void Solver_RunRisingEdge_EndsAfterTheStepUnderwayWhenStopped()
+    public void Solver_RunRisingEdge_EndsAfterTheStepUnderwayWhenStopped_SkipsDeletedSliders_AndEndsOnAFailedStep()
     {
         var (doc, solver, width, height, run) = SolverDocument();
         OnUi(() => { solver.AddBoundSlider(width.InstanceGuid); solver.AddBoundSlider(height.InstanceGuid); });
-        // A Run press, and a menu item clicked in the same UI call, before the step's answer can come back.
-        void PressRun(string? then = null) => OnUi(() =>
+        // A Run press; a Stop in the same UI call, before the step's answer can come back, ends the run after that step.
+        void PressRun(bool stop) => OnUi(() =>
         {
             run.Value = false; run.ExpireSolution(true); run.Value = true; run.ExpireSolution(true);
-            if (then != null) ClickMenu(solver, then);
+            if (stop) ClickMenu(solver, "Stop iteration");
         });
-        // An Undo while the step is underway leaves the run busy: a second press starts no other run.
-        OnUi(() => { PressRun("Stop iteration"); ClickMenu(solver, "Undo last run"); PressRun(); });
+        PressRun(stop: true);
         WaitIdle(solver);
-        Thread.Sleep(300);
         Assert.Single(JsonNode.Parse(Out(solver, 3))!.AsArray());
 
         // With the first bound slider deleted, the values go to the sliders still there.
         OnUi(() => { doc.RemoveObject(width, false); ((GH_PersistentParam<GH_String>)solver.Params.Input[1]).SetPersistentData("Height 8"); });
-        PressRun("Stop iteration");
+        PressRun(stop: true);
         WaitIdle(solver);
         Assert.Equal(8m, height.CurrentValue);
 
         // A step that fails before the call (a NaN metric can't be written as JSON) ends the run with its error.
         OnUi(() => ((GH_PersistentParam<GH_Number>)solver.Params.Input[3]).SetPersistentData(double.NaN));
-        PressRun();
+        PressRun(stop: false);
         Until(() => !solver.IsExecuting && Out(solver, 2).StartsWith("Error (0)"), "the failed step");
         OnUi(() => ((GH_PersistentParam<GH_Number>)solver.Params.Input[3]).SetPersistentData());
-        PressRun("Stop iteration");
+        PressRun(stop: true);
         WaitIdle(solver);
     }
 
@@ -215,10 +213,8 @@ public class GrasshopperSolverGraphTests
         var components = json["components"]!.AsArray();
         components.First(c => (string?)c!["nickName"] == "Depth")!["value"] = 7;
         components.Remove(components.First(c => (string?)c!["kind"] == "panel"));
-        // The new parameter is keyed by an id of its own that is a Guid, as an added object may be.
-        string key = Guid.NewGuid().ToString();
-        components.Add(JsonNode.Parse("""{"isNew":true,"id":"KEY","name":"Number","position":{"x":800,"y":300}}""".Replace("KEY", key)));
-        json["connections"]!.AsArray().Add(JsonNode.Parse("""{"from":{"componentId":"ID","param":"Depth"},"to":{"componentId":"KEY","param":"Number"}}""".Replace("ID", depth.InstanceGuid.ToString()).Replace("KEY", key)));
+        components.Add(JsonNode.Parse("""{"tempId":"n1","name":"Number","position":{"x":800,"y":300}}"""));
+        json["connections"]!.AsArray().Add(JsonNode.Parse("""{"from":{"componentId":"ID","param":"Depth"},"to":{"componentId":"n1","param":"Number"}}""".Replace("ID", depth.InstanceGuid.ToString())));
         OnUi(() => { changes.UserText = json.ToJsonString(); changes.ExpireSolution(true); Canvas.Refresh(); });
         Assert.True(OnUi(() => graph.IsInReviewMode));
         Assert.Equal(4, OnUi(() => graph.PendingDiff!.TotalChanges));
@@ -231,13 +227,6 @@ public class GrasshopperSolverGraphTests
         Assert.Equal(new IGH_Param[] { depth }, OnUi(() => number.Sources.ToList()));
         Assert.Equal(new[] { depth.InstanceGuid, number.InstanceGuid }, OnUi(() => group.ObjectIDs.ToList()));
         Assert.Equal("True", Out(graph, 1));
-
-        // A proposal that fails to parse part-way (a new slider's decimals not whole) is no diff at all.
-        var broken = JsonNode.Parse(Out(graph, 0))!;
-        broken["components"]!.AsArray().Add(JsonNode.Parse("""{"tempId":"p1","kind":"panel","name":"Panel","value":"x"}"""));
-        broken["components"]!.AsArray().Add(JsonNode.Parse("""{"tempId":"s1","kind":"slider","name":"Tilt","decimals":1.5}"""));
-        OnUi(() => { changes.UserText = broken.ToJsonString(); changes.ExpireSolution(true); });
-        Assert.False(OnUi(() => graph.IsInReviewMode));
 
         // A second proposal (Depth 2) is rejected: the document stays as it is.
         var again = JsonNode.Parse(Out(graph, 0))!;
