@@ -476,7 +476,7 @@ namespace WelteTo.Canvas
             // Sync text back to the component's model
             Comp.CurrentMessage = _editBox.Text;
 
-            // Force GH layout so the component body grows to fit the new height, now, so the panel
+            // Force GH layout now so the component body grows to fit the new height and the panel
             // below is sized from the new input bounds
             ExpireLayout();
             PerformLayout();

@@ -435,8 +435,8 @@ public class CynezaGroupReaderComponent : GH_Component
         if (goo is GH_Number n) return n.Value;
         if (goo is GH_Integer i) return i.Value;
         if (goo is GH_String s) return s.Value;
-        // Geometry-like values become compact invariant-culture text with G6 formatting. For example, a point
-        // (1.23456789, 0, 2) is written as "(1.23457,0,2)".
+        // Geometry-like values become compact invariant-culture text with G6 formatting. For
+        // example, a point (1.23456789, 0, 2) is written as "(1.23457,0,2)".
         if (goo is GH_Point pt) return FormattableString.Invariant($"({pt.Value.X:G6},{pt.Value.Y:G6},{pt.Value.Z:G6})");
         if (goo is GH_Vector v) return FormattableString.Invariant($"({v.Value.X:G6},{v.Value.Y:G6},{v.Value.Z:G6})");
         // The colour is written as RGBA hex with alpha last. For example, opaque red becomes
