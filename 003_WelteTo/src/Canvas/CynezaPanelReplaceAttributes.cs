@@ -593,7 +593,6 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
             var contentSize = g.MeasureString(content, CynezaDrawing.PanelBodyFont, (int)bodyW);
             _contentHeight = contentSize.Height;
             float maxScroll = Math.Max(0f, _contentHeight - bodyH);
-            if (_scrollY > maxScroll) _scrollY = maxScroll;
 
             bool showScrollBar = maxScroll > 0;
             // When the bar is shown the text narrows by the bar width plus 2, so the height used
@@ -604,6 +603,8 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
                 _contentHeight = g.MeasureString(content, CynezaDrawing.PanelBodyFont, (int)textWidth).Height;
                 maxScroll = Math.Max(0f, _contentHeight - bodyH);
             }
+            // Clamped to the range of the text as drawn, so the last lines stay reachable.
+            if (_scrollY > maxScroll) _scrollY = maxScroll;
             var clipRect = new RectangleF(bodyX, bodyY, bodyW, bodyH);
             var oldClip = g.Clip;
             g.SetClip(clipRect);
