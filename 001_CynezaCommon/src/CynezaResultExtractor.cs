@@ -150,7 +150,7 @@ namespace Cyneza.Common
 
         /// <summary>
         /// Get the first image as a Bitmap from result JSON (url/base64) without saving to disk.
-        /// Use this when you need a Bitmap directly (e.g. for LoadQuarter).
+        /// Use this when you need a Bitmap directly (e.g. for a canvas preview).
         /// </summary>
         public static Bitmap? GetFirstImageBitmap(string resultJson, string? path = null)
         {
@@ -164,9 +164,9 @@ namespace Cyneza.Common
                     return null;
 
                 string? imageUrlOrBase64 = null;
-                string? unused1 = null, unused2 = null;
+                string? unusedVideo = null, unusedModel = null;
                 // Video and model slots are filled but ignored. Only the first image is decoded.
-                CollectMediaAndText(el, null, ref imageUrlOrBase64, ref unused1, ref unused2, new List<string>());
+                CollectMediaAndText(el, null, ref imageUrlOrBase64, ref unusedVideo, ref unusedModel, new List<string>());
                 if (string.IsNullOrEmpty(imageUrlOrBase64)) return null;
                 return BitmapFromUrlOrBase64(imageUrlOrBase64);
             }
@@ -212,7 +212,7 @@ namespace Cyneza.Common
         }
 
         /// <summary>
-        /// Get all image URL/base64 strings from result JSON (no disk write). Caller can parse these with LoadQuarter.
+        /// Get all image URL/base64 strings from result JSON (no disk write). Caller can open these in a media viewer.
         /// </summary>
         public static List<string> GetAllImageUrls(string resultJson, string? path = null)
         {
@@ -582,12 +582,11 @@ namespace Cyneza.Common
                             // For array items propertyName is the key of the enclosing property,
                             // so every element of "images": [...] is checked against the hints for
                             // "images".
-                            var key = propertyName;
-                            if (ImageKeyHints.Contains(key) && string.IsNullOrEmpty(imageUrlOrBase64))
+                            if (ImageKeyHints.Contains(propertyName) && string.IsNullOrEmpty(imageUrlOrBase64))
                                 imageUrlOrBase64 = s;
-                            else if (VideoKeyHints.Contains(key) && string.IsNullOrEmpty(videoUrlOrBase64))
+                            else if (VideoKeyHints.Contains(propertyName) && string.IsNullOrEmpty(videoUrlOrBase64))
                                 videoUrlOrBase64 = s;
-                            else if (ModelKeyHints.Contains(key) && string.IsNullOrEmpty(modelUrlOrBase64))
+                            else if (ModelKeyHints.Contains(propertyName) && string.IsNullOrEmpty(modelUrlOrBase64))
                                 modelUrlOrBase64 = s;
                         }
                     }
@@ -658,10 +657,9 @@ namespace Cyneza.Common
                         else if ((string.IsNullOrEmpty(ext) || ext.Equals(".bin", StringComparison.OrdinalIgnoreCase))
                                  && propertyName != null && propertyName.Length > 0)
                         {
-                            var key = propertyName;
-                            if (ImageKeyHints.Contains(key)) AddUnique(imageUrls, s);
-                            else if (VideoKeyHints.Contains(key)) AddUnique(videoUrls, s);
-                            else if (ModelKeyHints.Contains(key)) AddUnique(modelUrls, s);
+                            if (ImageKeyHints.Contains(propertyName)) AddUnique(imageUrls, s);
+                            else if (VideoKeyHints.Contains(propertyName)) AddUnique(videoUrls, s);
+                            else if (ModelKeyHints.Contains(propertyName)) AddUnique(modelUrls, s);
                         }
                     }
                     catch
