@@ -276,15 +276,15 @@ namespace ZenveVik
                         // GetString throws when "id" or "name" is present but not a JSON string;
                         // the outer catch then abandons the whole refresh, leaving the lists
                         // partly filled.
-                        var idn = wf.TryGetProperty("id", out var wid) ? wid.GetString() : null;
+                        var idStr = wf.TryGetProperty("id", out var wid) ? wid.GetString() : null;
                         var nameStr = wf.TryGetProperty("name", out var wn) ? wn.GetString() : null;
                         // Entries without an id are skipped so that WorkflowIds and WorkflowNames
                         // stay the same length and share indexes; a missing name falls back to the
                         // id.
-                        if (!string.IsNullOrEmpty(idn))
+                        if (!string.IsNullOrEmpty(idStr))
                         {
-                            WorkflowIds.Add(idn);
-                            WorkflowNames.Add(nameStr ?? idn);
+                            WorkflowIds.Add(idStr);
+                            WorkflowNames.Add(nameStr ?? idStr);
                         }
                     }
                 }
