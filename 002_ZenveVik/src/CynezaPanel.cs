@@ -103,10 +103,9 @@ namespace ZenveVik
         _coreWebView.SetVirtualHostNameToFolderMapping(
           "cyneza.images", ChatHistory.ImagesDir,
           CoreWebView2HostResourceAccessKind.Allow);
-        var tempDir = Path.Combine(Path.GetTempPath(), "Cyneza");
-        Directory.CreateDirectory(tempDir);
+        Directory.CreateDirectory(CynezaTempDir);
         _coreWebView.SetVirtualHostNameToFolderMapping(
-          "cyneza.temp", tempDir,
+          "cyneza.temp", CynezaTempDir,
           CoreWebView2HostResourceAccessKind.Allow);
         if (!string.IsNullOrEmpty(plugDir))
         {
@@ -272,7 +271,7 @@ namespace ZenveVik
         var rel = path.Substring(imagesRoot.Length).TrimStart('\\', '/');
         return "https://cyneza.images/" + rel.Replace('\\', '/');
       }
-      var tempRoot = Path.Combine(Path.GetTempPath(), "Cyneza").TrimEnd('\\', '/');
+      var tempRoot = CynezaTempDir.TrimEnd('\\', '/');
       if (path.StartsWith(tempRoot, StringComparison.OrdinalIgnoreCase))
       {
         var rel = path.Substring(tempRoot.Length).TrimStart('\\', '/');
@@ -293,7 +292,7 @@ namespace ZenveVik
       {
         var rel = url.Substring("https://cyneza.temp/".Length).Replace('/', Path.DirectorySeparatorChar);
         try { rel = Uri.UnescapeDataString(rel); } catch { }
-        return Path.Combine(Path.GetTempPath(), "Cyneza", rel);
+        return Path.Combine(CynezaTempDir, rel);
       }
       return url;
     }
@@ -690,7 +689,7 @@ namespace ZenveVik
       if (url.StartsWith("https://cyneza.temp/", StringComparison.OrdinalIgnoreCase))
       {
         var candidate = Path.GetFullPath(FromVirtualUrl(url));
-        var root = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "Cyneza").TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        var root = Path.GetFullPath(CynezaTempDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         if (!IsPathUnderRoot(candidate, root))
           return false;
         fullPath = candidate;
@@ -884,9 +883,8 @@ namespace ZenveVik
         var name = Path.GetFileName(uri.AbsolutePath);
         if (string.IsNullOrEmpty(name) || name == "/" || name == "\\")
           name = "model";
-        var dir = Path.Combine(Path.GetTempPath(), "Cyneza");
-        Directory.CreateDirectory(dir);
-        var dest = Path.Combine(dir, Guid.NewGuid().ToString("N") + "_" + name);
+        Directory.CreateDirectory(CynezaTempDir);
+        var dest = Path.Combine(CynezaTempDir, Guid.NewGuid().ToString("N") + "_" + name);
         using (var client = new System.Net.Http.HttpClient())
         {
           client.Timeout = TimeSpan.FromMinutes(3);
