@@ -71,7 +71,7 @@ namespace ZenveVik
 
       var plugDir = Path.GetDirectoryName(typeof(CynezaPanel).Assembly.Location);
 
-      // Bootstrap the native WebView2 loader before any WebView2 load.
+      // Bootstrap the WebView2 core assembly before any WebView2 load.
       CynezaWebView2Bootstrap.Ensure(plugDir);
 
       if (!IsHandleCreated)
@@ -796,7 +796,7 @@ namespace ZenveVik
 
       try
       {
-        if (TryImportModelWithOptions(doc, fullPath, ext))
+        if (TryImportModel(doc, fullPath, ext))
         {
           doc.Views.Redraw();
           RhinoApp.WriteLine("Cyneza: Imported " + displayName);
@@ -820,7 +820,7 @@ namespace ZenveVik
       RhinoApp.WriteLine("Cyneza: Import failed. Close any active command and try again, or use File → Import.");
     }
 
-    private static bool TryImportModelWithOptions(RhinoDoc doc, string fullPath, string ext)
+    private static bool TryImportModel(RhinoDoc doc, string fullPath, string ext)
     {
       return doc.Import(fullPath);
     }
