@@ -150,7 +150,7 @@ public class CynezaSelectWorkflowComponent : GH_Component
     {
         base.AppendAdditionalMenuItems(menu);
         if (_workflowNames.Count == 0) return;
-        GH_DocumentObject.Menu_AppendSeparator((System.Windows.Forms.ToolStrip)menu);
+        GH_DocumentObject.Menu_AppendSeparator(menu);
         for (int i = 0; i < _workflowNames.Count; i++)
         {
             // The loop variable is copied so each menu handler keeps its own index rather than the
@@ -158,7 +158,7 @@ public class CynezaSelectWorkflowComponent : GH_Component
             int index = i;
             bool isSelected = i == _selectedIndex;
             GH_DocumentObject.Menu_AppendItem(
-                (System.Windows.Forms.ToolStrip)menu,
+                menu,
                 _workflowNames[i],
                 (s, ev) => { SelectedIndex = index; ExpireSolution(true); Grasshopper.Instances.InvalidateCanvas(); },
                 true,
