@@ -139,11 +139,10 @@ namespace WelteTo.Components
             // Single-image path: read the size from the parsed base64 image
             if (LastPreview.Kind != CynezaRunPreviewKind.Image || string.IsNullOrEmpty(LastPreview.ImageBase64))
                 return;
-            string b64 = LastPreview.ImageBase64;
             try
             {
                 // The decoded bitmap is used only to read its size and is disposed at once.
-                using (Bitmap bmp = DecodePreviewBitmap(b64))
+                using (Bitmap bmp = DecodePreviewBitmap(LastPreview.ImageBase64))
                 {
                     if (bmp != null)
                         PreviewImageSize = bmp.Size;
@@ -348,7 +347,6 @@ namespace WelteTo.Components
                 // data that may change after this solve returns.
                 string promptCopy = prompt ?? "{}";
                 var pathsCopy = new List<string>(filePaths);
-                CynezaRunComponent capturedThis = this;
                 _isExecuting = true;
 
                 // Upload viewport captures and files to the server and pass URLs so the run request stays small.
@@ -437,7 +435,6 @@ namespace WelteTo.Components
 
                     string bodyJson = BuildRequestBody(promptCopy, allFiles, viewportUrl);
                     var (success, resultText, statusCode, error) = await CynezaApi.ExecuteAsync(executeUrl, apiKey, bodyJson).ConfigureAwait(false);
-                    var dispatchResult = (success, resultText, statusCode, error);
 
                     // Results are applied through the editor's message loop so fields and the
                     // solution are changed on the UI thread. Without an editor they are set
@@ -447,31 +444,31 @@ namespace WelteTo.Components
                     {
                         editor.BeginInvoke((Action)(() =>
                         {
-                            capturedThis._lastSuccess = dispatchResult.Item1;
+                            _lastSuccess = success;
                             // A null result or error is stored as "" so later formatting and
                             // parsing never see null.
-                            capturedThis._lastResult = dispatchResult.resultText ?? "";
-                            capturedThis._lastStatusCode = dispatchResult.statusCode;
-                            capturedThis._lastError = dispatchResult.error ?? "";
-                            capturedThis._hasLastResult = true;
-                            capturedThis._isExecuting = false;
-                            capturedThis.UpdateLastPreviewFromResult();
-                            capturedThis.ExpireSolution(recompute: true);
+                            _lastResult = resultText ?? "";
+                            _lastStatusCode = statusCode;
+                            _lastError = error ?? "";
+                            _hasLastResult = true;
+                            _isExecuting = false;
+                            UpdateLastPreviewFromResult();
+                            ExpireSolution(recompute: true);
                             // Force a layout pass so the attributes re-measure for the new result.
-                            capturedThis.Attributes?.ExpireLayout();
+                            Attributes?.ExpireLayout();
                         }));
                     }
                     else
                     {
-                        capturedThis._lastSuccess = dispatchResult.Item1;
-                        capturedThis._lastResult = dispatchResult.resultText ?? "";
-                        capturedThis._lastStatusCode = dispatchResult.statusCode;
-                        capturedThis._lastError = dispatchResult.error ?? "";
-                        capturedThis._hasLastResult = true;
-                        capturedThis._isExecuting = false;
-                        capturedThis.UpdateLastPreviewFromResult();
-                        capturedThis.ExpireSolution(recompute: true);
-                        capturedThis.Attributes?.ExpireLayout();
+                        _lastSuccess = success;
+                        _lastResult = resultText ?? "";
+                        _lastStatusCode = statusCode;
+                        _lastError = error ?? "";
+                        _hasLastResult = true;
+                        _isExecuting = false;
+                        UpdateLastPreviewFromResult();
+                        ExpireSolution(recompute: true);
+                        Attributes?.ExpireLayout();
                     }
                 });
 
