@@ -337,14 +337,12 @@ public class CynezaSolverComponent : GH_Component
         var baseUrl = _iterationWorkflow.BaseUrl;
         var apiKey = _iterationWorkflow.ApiKey;
         var workflowId = _iterationWorkflow.WorkflowId.Trim();
-        var comp = this;
         // stepAtCall and totalSteps are copied now because _currentStep may change before the
         // background task finishes. The history list, however, is shared by reference, not copied.
         var stepAtCall = _currentStep; // snapshot for history record
         // Snapshot all iteration state for the background thread
         var prompt = _iterationPrompt;
         var barFilePaths = _iterationBarFilePaths;
-        var step = _currentStep;
         var totalSteps = _targetSteps;
         // Same list instance that applyResult appends to, so the request built for step N includes
         // records for steps 1 to N-1.
@@ -400,37 +398,37 @@ public class CynezaSolverComponent : GH_Component
 
             var requestBody = BuildRequestBody(
                 prompt, sliderInfos, barFilePaths, metrics,
-                step, totalSteps, history,
+                stepAtCall, totalSteps, history,
                 uploadedFiles, viewportUrl);
 
             (bool Success, string Result, int StatusCode, string Error) result = await CynezaApi.ExecuteAsync(
                 executeUrl, apiKey, requestBody).ConfigureAwait(false);
 
             // Extract fresh sliders for the agent's response (same order as input)
-            var suggestedList = ExtractSuggestedValuesInOrder(result.Result ?? "", comp._lastParameterNames, comp._lastSliderInfos);
+            var suggestedList = ExtractSuggestedValuesInOrder(result.Result ?? "", _lastParameterNames, _lastSliderInfos);
             var agentDone = DetectDoneSignal(result.Result ?? "");
 
             // All component state changes are marshalled to the editor's UI thread through
             // BeginInvoke. They run inline only when no editor exists.
             Action applyResult = () =>
             {
-                comp._lastSuccess = result.Success;
-                comp._lastResult = result.Result ?? "";
-                comp._lastSuggestedValues = suggestedList;
-                comp._lastStatusCode = result.StatusCode;
-                comp._lastError = result.Error ?? "";
-                comp._hasLastResult = true;
+                _lastSuccess = result.Success;
+                _lastResult = result.Result ?? "";
+                _lastSuggestedValues = suggestedList;
+                _lastStatusCode = result.StatusCode;
+                _lastError = result.Error ?? "";
+                _hasLastResult = true;
 
                 var inputRecord = new Dictionary<string, object>
                 {
-                    ["goal"] = comp._iterationPrompt,
+                    ["goal"] = _iterationPrompt,
                     ["parameters"] = sliderInfos.Select(s => (object)new Dictionary<string, object>
                     {
                         ["name"] = s.Name, ["value"] = s.Value, ["min"] = s.Min, ["max"] = s.Max,
                     }).ToList(),
                 };
 
-                comp._stepHistory.Add(new StepRecord
+                _stepHistory.Add(new StepRecord
                 {
                     Step = stepAtCall,
                     Input = inputRecord,
@@ -444,12 +442,12 @@ public class CynezaSolverComponent : GH_Component
                 var shouldIterate = result.Success
                     && suggestedList.Count > 0
                     && !agentDone
-                    && !comp._stopRequested
-                    && stepAtCall < comp._targetSteps;
+                    && !_stopRequested
+                    && stepAtCall < _targetSteps;
 
                 if (result.Success && suggestedList.Count > 0)
                 {
-                    comp.ApplySuggestedValuesToSliders(suggestedList);
+                    ApplySuggestedValuesToSliders(suggestedList);
                 }
 
                 // Both branches expire the solution. In the iterate branch, SolveInstance sees
@@ -457,19 +455,19 @@ public class CynezaSolverComponent : GH_Component
                 if (shouldIterate)
                 {
                     // Wait for GH to recompute with new slider values, then read new metrics
-                    comp._iterationState = IterState.WaitingForRecompute;
+                    _iterationState = IterState.WaitingForRecompute;
                     // _isExecuting is cleared between steps so SolveInstance does not treat the
                     // waiting recompute as a busy duplicate request.
-                    comp._isExecuting = false;
-                    comp.ExpireSolution(true);
+                    _isExecuting = false;
+                    ExpireSolution(true);
                 }
                 else
                 {
-                    comp._iterationState = IterState.Idle;
-                    comp._isExecuting = false;
-                    comp.ExpireSolution(true);
+                    _iterationState = IterState.Idle;
+                    _isExecuting = false;
+                    ExpireSolution(true);
                 }
-                comp.Attributes?.ExpireLayout();
+                Attributes?.ExpireLayout();
             };
 
             var editor = Grasshopper.Instances.DocumentEditor;
@@ -483,15 +481,15 @@ public class CynezaSolverComponent : GH_Component
             // later runs are not refused as busy.
             Action applyFault = () =>
             {
-                comp._lastSuccess = false;
-                comp._lastResult = "";
-                comp._lastSuggestedValues = [];
-                comp._lastStatusCode = 0;
-                comp._lastError = t.Exception?.GetBaseException().Message ?? "";
-                comp._hasLastResult = true;
-                comp._iterationState = IterState.Idle;
-                comp._isExecuting = false;
-                comp.ExpireSolution(true);
+                _lastSuccess = false;
+                _lastResult = "";
+                _lastSuggestedValues = [];
+                _lastStatusCode = 0;
+                _lastError = t.Exception?.GetBaseException().Message ?? "";
+                _hasLastResult = true;
+                _iterationState = IterState.Idle;
+                _isExecuting = false;
+                ExpireSolution(true);
             };
             var editor = Grasshopper.Instances.DocumentEditor;
             if (editor != null && !editor.IsDisposed)
