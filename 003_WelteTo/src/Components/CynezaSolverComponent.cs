@@ -392,7 +392,7 @@ public class CynezaSolverComponent : GH_Component
                     // Fallback: data URI directly in request body
                     var dataUri = $"data:image/jpeg;base64,{base64}";
                     viewportUrl ??= dataUri;
-                    uploadedFiles.Add((Dictionary<string, object>)CynezaFileHelper.CreateFileEntry($"viewport_{name}.jpg", dataUri, "image/jpeg"));
+                    uploadedFiles.Add(CynezaFileHelper.CreateFileEntry($"viewport_{name}.jpg", dataUri, "image/jpeg"));
                 }
             }
 
