@@ -912,9 +912,9 @@ public class CynezaSolverComponent : GH_Component
 
         if (fenceStripped != trimmed)
         {
-            var bal2 = TryExtractBalancedJsonObject(fenceStripped);
-            if (!string.IsNullOrEmpty(bal2) && bal2 != balanced)
-                yield return bal2;
+            var fenceBalanced = TryExtractBalancedJsonObject(fenceStripped);
+            if (!string.IsNullOrEmpty(fenceBalanced) && fenceBalanced != balanced)
+                yield return fenceBalanced;
         }
     }
 
