@@ -225,7 +225,7 @@ public class CynezaSolverComponent : GH_Component
         if (_runRequestedByButton)
             _runRequestedByButton = false;
 
-        // Pick up requests from the solver bar (React input above viewport)
+        // Pick up requests from the solver bar
         var barRequest = CynezaSolverBarState.GetAndClearPendingRequest();
         var barFilePaths = CynezaSolverBarState.GetAndClearPendingFilePaths();
         if (!runRequested && !string.IsNullOrWhiteSpace(barRequest))
@@ -812,7 +812,7 @@ public class CynezaSolverComponent : GH_Component
     }
 
     /// <summary>
-    /// Outer envelopes: root text may be wrapped in tool-call XML, Markdown, or another JSON layer (ApiResult.Result).
+    /// Outer envelopes: root text may be wrapped in tool-call XML, Markdown, or another JSON layer.
     /// Returns a document for the unwrapped solver payload when possible; caller must dispose when non-null.
     /// </summary>
     private static JsonDocument? OpenSolverResultJsonDocument(string raw, out JsonElement root)
