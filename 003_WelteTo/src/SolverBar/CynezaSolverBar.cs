@@ -266,15 +266,15 @@ public class CynezaSolverBar : UserControl
         // Vertices are given in a 24-unit box centred on (12,12) and scaled by sf; with size 80,
         // sf is about 3.33.
         float sf = size / 24f;
-        float sodipodiPolygonYOffset = 7.3813334f;
-        float sodipodiPolygonHeight = 21.237333f;
+        float boxBaseY = 7.3813334f;
+        float boxApexY = 21.237333f;
 
         float ax = cx + -8.0f * sf;
-        float ay = cy + (sodipodiPolygonYOffset - 12) * sf;
+        float ay = cy + (boxBaseY - 12) * sf;
         float bx = cx + 8.0f * sf;
-        float by = cy + (sodipodiPolygonYOffset - 12) * sf;
-        float cxx = cx + 0.0f * sf;
-        float cyy = cy + (sodipodiPolygonHeight - 12) * sf;
+        float by = cy + (boxBaseY - 12) * sf;
+        float apexX = cx + 0.0f * sf;
+        float apexY = cy + (boxApexY - 12) * sf;
 
         float cornerR = 2f * sf;
         float strokeW = 1f * sf;
@@ -282,7 +282,7 @@ public class CynezaSolverBar : UserControl
         if (strokeW < 1.2f) strokeW = 1.2f;
 
         using var path = BuildLucideTriPath(
-            new PointF(ax, ay), new PointF(bx, by), new PointF(cxx, cyy), cornerR);
+            new PointF(ax, ay), new PointF(bx, by), new PointF(apexX, apexY), cornerR);
 
         using var pen = new Pen(col, strokeW) { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawPath(pen, path);
