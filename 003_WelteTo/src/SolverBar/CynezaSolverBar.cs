@@ -372,16 +372,16 @@ public class CynezaSolverBar : UserControl
         // Labels are placed right to left from the right edge, each shifted left by its width plus
         // the gap.
         x -= EllW;
-        using (var o = new SolidBrush(MutedC)) { sfr.Alignment = StringAlignment.Far; g.DrawString("...", font, o, new RectangleF(x, top, EllW, BottomRowH), sfr); }
+        using (var brush = new SolidBrush(MutedC)) { sfr.Alignment = StringAlignment.Far; g.DrawString("...", font, brush, new RectangleF(x, top, EllW, BottomRowH), sfr); }
 
         x -= gap + AgW;
-        using (var o = new SolidBrush(MutedC)) { sfr.Alignment = StringAlignment.Far; g.DrawString("AGENTIC", font, o, new RectangleF(x, top, AgW, BottomRowH), sfr); }
+        using (var brush = new SolidBrush(MutedC)) { sfr.Alignment = StringAlignment.Far; g.DrawString("AGENTIC", font, brush, new RectangleF(x, top, AgW, BottomRowH), sfr); }
 
         x -= gap + ChW;
-        using (var o = new SolidBrush(MutedC)) { sfr.Alignment = StringAlignment.Far; g.DrawString("CHAT", font, o, new RectangleF(x, top, ChW, BottomRowH), sfr); }
+        using (var brush = new SolidBrush(MutedC)) { sfr.Alignment = StringAlignment.Far; g.DrawString("CHAT", font, brush, new RectangleF(x, top, ChW, BottomRowH), sfr); }
 
         x -= gap + PrW;
-        using (var o = new SolidBrush(ActiveModeC)) { sfr.Alignment = StringAlignment.Far; g.DrawString("PROMPT", font, o, new RectangleF(x, top, PrW, BottomRowH), sfr); }
+        using (var brush = new SolidBrush(ActiveModeC)) { sfr.Alignment = StringAlignment.Far; g.DrawString("PROMPT", font, brush, new RectangleF(x, top, PrW, BottomRowH), sfr); }
     }
 
     // ────────────────────────────────────────────────────────────────────
@@ -390,11 +390,11 @@ public class CynezaSolverBar : UserControl
 
     private void OnMMove(object? sender, MouseEventArgs e)
     {
-        bool ot = _triHover, oc = _ctxHover;
+        bool wasTriHover = _triHover, wasCtxHover = _ctxHover;
         _triHover = _triHit.Contains(e.Location);
         _ctxHover = _ctxHit.Contains(e.Location);
         Cursor = _triHover || _ctxHover ? Cursors.Hand : Cursors.Default;
-        if (_triHover != ot || _ctxHover != oc) Invalidate();
+        if (_triHover != wasTriHover || _ctxHover != wasCtxHover) Invalidate();
     }
 
     private void OnMClick(object? sender, MouseEventArgs e)
