@@ -40,26 +40,25 @@ public sealed class CynezaSelectWorkflowAttributes : GH_ComponentAttributes
 
     protected override void Layout()
     {
-        // W and H are used swapped below: W is the card height and H its width, so the card is 420
-        // wide by 50 tall.
-        float W = 50f;
-        float H = 420f;
+        // The card is 420 wide by 50 tall.
+        float height = 50f;
+        float width = 420f;
 
-        Bounds = new RectangleF(Pivot, new SizeF(H, W));
+        Bounds = new RectangleF(Pivot, new SizeF(width, height));
 
         // The dropdown spans the card width minus padding on both sides and sits just below the
         // header; with the sizes above that is 404 wide starting at Y + 24.
         _dropdownBounds = new RectangleF(
             Pivot.X + Padding,
             Pivot.Y + HeaderH + DropdownGap,
-            H - Padding * 2,
+            width - Padding * 2,
             DropdownH);
 
         // Position grip capsule wires at the tips of the grips, centered on the dropdown row.
-        float iconCx = Bounds.Left - 6f - HandleW;
+        float inputGripX = Bounds.Left - 6f - HandleW;
         // Wire pivots sit at the outer tips of the drawn capsules: 6 units gap plus the capsule
         // width, on each side.
-        float oxCx = Bounds.Right + 6f + HandleW;
+        float outputGripX = Bounds.Right + 6f + HandleW;
         float handleCy = _dropdownBounds.Y + _dropdownBounds.Height * 0.5f;
         float wireCy = handleCy + GripWireCenterOffsetY;
         // Every parameter is repositioned on the dropdown row, so several inputs or several
@@ -68,14 +67,14 @@ public sealed class CynezaSelectWorkflowAttributes : GH_ComponentAttributes
         {
             if (p.Attributes.HasInputGrip)
             {
-                p.Attributes.Pivot = new PointF(iconCx, wireCy);
+                p.Attributes.Pivot = new PointF(inputGripX, wireCy);
                 // The hit area is the capsule enlarged by HandleGap and centred on the row, so
                 // wire dragging starts from around the drawn capsule.
-                p.Attributes.Bounds = new RectangleF(iconCx, handleCy - (HandleH + HandleGap) * 0.5f, HandleW + HandleGap, HandleH + HandleGap);
+                p.Attributes.Bounds = new RectangleF(inputGripX, handleCy - (HandleH + HandleGap) * 0.5f, HandleW + HandleGap, HandleH + HandleGap);
             }
             else if (p.Attributes.HasOutputGrip)
             {
-                p.Attributes.Pivot = new PointF(oxCx, wireCy);
+                p.Attributes.Pivot = new PointF(outputGripX, wireCy);
                 p.Attributes.Bounds = new RectangleF(Bounds.Right, handleCy - (HandleH + HandleGap) * 0.5f, HandleW + HandleGap, HandleH + HandleGap);
             }
         }
