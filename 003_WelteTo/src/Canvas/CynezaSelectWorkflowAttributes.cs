@@ -133,10 +133,9 @@ public sealed class CynezaSelectWorkflowAttributes : GH_ComponentAttributes
             var viewport = canvas.Viewport;
             if (viewport != null)
             {
-                var left = _dropdownBounds;
                 // A one-unit strip 2 units below the dropdown gives the top-left corner and width
                 // of the popup at the current zoom.
-                var anchorCanvas = new RectangleF(left.X, left.Bottom + 2f, left.Width, 1f);
+                var anchorCanvas = new RectangleF(_dropdownBounds.X, _dropdownBounds.Bottom + 2f, _dropdownBounds.Width, 1f);
                 var screenRect = viewport.ProjectRectangle(anchorCanvas);
                 anchorScreen = canvas.PointToScreen(new System.Drawing.Point(
                     (int)System.Math.Round(screenRect.X),
@@ -252,9 +251,9 @@ public sealed class CynezaSelectWorkflowAttributes : GH_ComponentAttributes
             // The selection outline is 3 units outside the card with a radius 2 larger, so it
             // follows the card's corners.
             var sel = RectangleF.Inflate(Bounds, 3, 3);
-            using (var sp = CynezaDrawing.CreateRoundedPath(sel.X, sel.Y, sel.Width, sel.Height, Padding + 2))
-            using (var sp2 = new Pen(CynezaDrawing.BrandPrimary, 2f))
-                g.DrawPath(sp2, sp);
+            using (var selPath = CynezaDrawing.CreateRoundedPath(sel.X, sel.Y, sel.Width, sel.Height, Padding + 2))
+            using (var selPen = new Pen(CynezaDrawing.BrandPrimary, 2f))
+                g.DrawPath(selPen, selPath);
         }
     }
 
