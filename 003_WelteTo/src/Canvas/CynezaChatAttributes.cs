@@ -91,9 +91,9 @@ namespace WelteTo.Canvas
 
             // Starts at 1 because n newlines make n+1 lines; an empty string returns earlier with
             // the minimum height.
-            int newlineCount = 1;
+            int lineCount = 1;
             for (int i = 0; i < text.Length; i++)
-                if (text[i] == '\n') newlineCount++;
+                if (text[i] == '\n') lineCount++;
 
             // Approximate wrap using measured text height at the field width
             float wrapW = 348f; // field width minus padding
@@ -106,7 +106,7 @@ namespace WelteTo.Canvas
                 // this usually gives more than the number of visual lines, and the 120 px cap
                 // keeps the field bounded.
                 int wrappedLines = (int)Math.Ceiling(textSize.Height / LineH);
-                int totalLines = Math.Max(newlineCount, wrappedLines);
+                int totalLines = Math.Max(lineCount, wrappedLines);
 
                 // Each extra line adds LineH to the base height; for example, 5 lines give 18 + 4
                 // × 5.5 = 40, and anything over 120 is clamped.
@@ -811,16 +811,16 @@ namespace WelteTo.Canvas
             Color iconColor = hasHistory
                 ? (_histHover ? Color.FromArgb(220, 200, 200, 210) : Color.FromArgb(200, 156, 163, 175))
                 : Color.FromArgb(100, 110, 110, 115);
-            float r2 = 3.2f;
+            float clockR = 3.2f;
             using (Pen iconPen = new Pen(iconColor, 0.7f))
             {
-                g.DrawEllipse(iconPen, cx - r2, cy - r2, r2 * 2, r2 * 2);
-                g.DrawLine(iconPen, cx, cy - r2 * 0.6f, cx, cy);
-                g.DrawLine(iconPen, cx, cy, cx + r2 * 0.5f, cy + r2 * 0.3f);
+                g.DrawEllipse(iconPen, cx - clockR, cy - clockR, clockR * 2, clockR * 2);
+                g.DrawLine(iconPen, cx, cy - clockR * 0.6f, cx, cy);
+                g.DrawLine(iconPen, cx, cy, cx + clockR * 0.5f, cy + clockR * 0.3f);
             }
 
             // Chevron/caret (∨)
-            float chX = cx + r2 + 3.5f;
+            float chX = cx + clockR + 3.5f;
             using (Pen caretPen = new Pen(iconColor, 0.7f) { LineJoin = LineJoin.Round })
             {
                 g.DrawLine(caretPen, chX - 1.5f, cy - 1.2f, chX, cy + 1.2f);
