@@ -123,11 +123,10 @@ namespace WelteTo.Canvas
             // The card height follows the input height, so typing grows the card and moves the
             // Send button, which is anchored to the bottom of the input.
             float totalH = HeaderH + Padding + inputH + BtnGap;
-            float w = BlockW;
 
             // Every hit-test rectangle is rebuilt from Pivot here, so mouse tests after a move use
             // the current position only once Layout has run.
-            Bounds = new RectangleF(Pivot, new SizeF(w, totalH));
+            Bounds = new RectangleF(Pivot, new SizeF(BlockW, totalH));
 
             // Input text field
             float inputW = 360f;
@@ -147,7 +146,7 @@ namespace WelteTo.Canvas
             // History toggle button (right side of header)
             _histBtnBounds = new RectangleF(
                 Pivot.X + Bounds.Width - 8f - HistBtnW,
-                Pivot.Y + 8f + 0f,
+                Pivot.Y + 8f,
                 HistBtnW,
                 HistBtnH);
 
@@ -288,8 +287,6 @@ namespace WelteTo.Canvas
             _editScroll.Scroll += EditScroll_Scroll;
 
             // TextBox is taller than the panel so text can scroll.
-            int textW = editW - 4;
-
             _editBox = new System.Windows.Forms.TextBox
             {
                 Multiline = true,
@@ -302,7 +299,7 @@ namespace WelteTo.Canvas
                 ForeColor = Color.FromArgb(255, 220, 220, 225),
                 Font = new Font("Segoe UI", fontSize, FontStyle.Regular),
                 Location = new Point(2, 0),
-                Size = new Size(textW, 10000),
+                Size = new Size(editW - 4, 10000),
                 Text = Comp.CurrentMessage,
             };
 
@@ -362,8 +359,7 @@ namespace WelteTo.Canvas
             if (contentH > visibleH)
             {
                 // Text overflows — shrink the text box to make room for the scrollbar
-                int textW = _editPanel.ClientSize.Width - ScrollBarW - 4;
-                _editBox.Width = textW;
+                _editBox.Width = _editPanel.ClientSize.Width - ScrollBarW - 4;
 
                 _editScroll.Visible = true;
                 _editScroll.Maximum = contentH;
@@ -386,8 +382,7 @@ namespace WelteTo.Canvas
             else
             {
                 // Fits — give the text box the full panel width
-                int textW = _editPanel.ClientSize.Width - 4;
-                _editBox.Width = textW;
+                _editBox.Width = _editPanel.ClientSize.Width - 4;
                 _editScroll.Visible = false;
                 _editScroll.Value = 0;
                 _editBox.Top = 0;
@@ -663,7 +658,7 @@ namespace WelteTo.Canvas
                 // History toggle button (top-left pill)
                 {
                     float histX = x + 8f;
-                    float histY = y + 8f + 0f;
+                    float histY = y + 8f;
                     float histW = 22f;
                     float histH = HistBtnH;
                     using (GraphicsPath histBtnPath = CynezaDrawing.CreateRoundedPath(histX, histY, histW, histH, histH * 0.5f))
@@ -839,7 +834,6 @@ namespace WelteTo.Canvas
                     g.FillPath(brush, path);
             }
 
-            RectangleF textR = new RectangleF(r.X, r.Y, r.Width, r.Height);
             using (StringFormat sf = new StringFormat
             {
                 Alignment = StringAlignment.Center,
@@ -847,7 +841,7 @@ namespace WelteTo.Canvas
             })
             {
                 g.DrawString("Send", CynezaDrawing.ButtonFont, CynezaDrawing.ButtonTextBrush,
-                    textR, sf);
+                    r, sf);
             }
         }
 
