@@ -707,9 +707,9 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
     {
         try
         {
-            var pt = param.GetType().GetProperty("UserText",
+            var prop = param.GetType().GetProperty("UserText",
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-            if (pt?.GetValue(param) is string s)
+            if (prop?.GetValue(param) is string s)
                 return s;
         }
         catch { }
