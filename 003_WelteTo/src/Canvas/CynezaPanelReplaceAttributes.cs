@@ -551,12 +551,10 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
                 g.DrawPath(borderPen, path);
         }
 
-        const float headerHeight = HeaderH;
-        const float pad = CardPad;
-        float headerLeft = cardLeft + pad;
-        float headerTop = cardTop + pad;
+        float headerLeft = cardLeft + CardPad;
+        float headerTop = cardTop + CardPad;
         float headerW = 22f;
-        float headerH = headerHeight - pad;
+        float headerH = HeaderH - CardPad;
 
         using (var headerPath = CynezaDrawing.CreateRoundedPath(headerLeft, headerTop, headerW, headerH, headerH * 0.5f))
         using (var headerBrush = new SolidBrush(CynezaDrawing.HandleBg))
@@ -569,7 +567,7 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
         if (headerText.Length > 20)
             headerText = headerText.Substring(0, 20);
 
-        var headerTextRect = new RectangleF(headerLeft + headerW + 5f, cardTop + pad, w - 16f - headerW - 5f, headerH);
+        var headerTextRect = new RectangleF(headerLeft + headerW + 5f, cardTop + CardPad, w - 16f - headerW - 5f, headerH);
         using (var format = new StringFormat
         {
             Alignment = StringAlignment.Near,
@@ -583,11 +581,10 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
         string content = GetPanelContent();
         if (string.IsNullOrEmpty(content)) content = "—";
 
-        const float bodyPad = BodyPadInner;
-        float bodyX = cardLeft + pad + bodyPad;
-        float bodyY = cardTop + headerHeight + bodyPad;
-        float bodyW = w - 2 * pad - 2 * bodyPad;
-        float bodyH = h - headerHeight - 2 * bodyPad;
+        float bodyX = cardLeft + CardPad + BodyPadInner;
+        float bodyY = cardTop + HeaderH + BodyPadInner;
+        float bodyW = w - 2 * CardPad - 2 * BodyPadInner;
+        float bodyH = h - HeaderH - 2 * BodyPadInner;
         if (bodyH > 0 && bodyW > 0)
         {
             var contentSize = g.MeasureString(content, CynezaDrawing.PanelBodyFont, (int)bodyW);
@@ -744,8 +741,7 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
             GH_Viewport vp = canvas.Viewport;
             if (vp != null)
             {
-                var canvasRect = new RectangleF(Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height);
-                RectangleF projected = vp.ProjectRectangle(canvasRect);
+                RectangleF projected = vp.ProjectRectangle(Bounds);
                 Point tl = canvas.PointToScreen(new Point((int)projected.X, (int)projected.Y));
                 // The editor opens over the card on screen, at least 120 by 80 pixels so a
                 // zoomed-out card still gives a usable box.
