@@ -1161,9 +1161,9 @@ namespace WelteTo.Canvas
                     break;
                 case 11:
                     _valMaxTime = _editText;
-                    if (Owner is CynezaSolverComponent solverComp2 &&
+                    if (Owner is CynezaSolverComponent maxTimeSolver &&
                         int.TryParse(_editText, out int newMaxTime))
-                        solverComp2.IterMaxTime = newMaxTime;
+                        maxTimeSolver.IterMaxTime = newMaxTime;
                     break;
             }
             KillEditor();
@@ -1205,7 +1205,7 @@ namespace WelteTo.Canvas
                 CynezaSkinOverride.ApplyAndScheduleRestore(canvas);
 
                 // Button hover / busy-state animation — keep refreshing while any animation is active.
-                // Account:  _comp.IsBusy    covers loading, sign-in, auth-check phases.
+                // Account:  Comp.IsBusy     covers loading, sign-in, auth-check phases.
                 // Run:      IsExecuting      covers "Running…" agent spinner.
                 // Solver:   IsExecuting      covers "Stepping…" agent spinner.
                 var runningComp = Owner as CynezaRunComponent;
@@ -1257,8 +1257,8 @@ namespace WelteTo.Canvas
                 // Default wire rendering plus the solver's slider links.
                 base.Render(canvas, graphics, channel);
 
-                if (Owner is CynezaSolverComponent wirePcSolver && wirePcSolver.BoundSliderGuids.Count > 0)
-                    RenderParamLinks(graphics, wirePcSolver);
+                if (Owner is CynezaSolverComponent linkSolver && linkSolver.BoundSliderGuids.Count > 0)
+                    RenderParamLinks(graphics, linkSolver);
             }
             else if (channel == GH_CanvasChannel.Overlay)
             {
@@ -1438,13 +1438,13 @@ namespace WelteTo.Canvas
             // The timing text sits in a strip just above the card, right-aligned across the card
             // width.
             var timeRect = new RectangleF(Pivot.X, Pivot.Y - 2f - StatusRowH, _mainBlockWidth, StatusRowH);
-            using (var sf2 = new StringFormat
+            using (var timeFormat = new StringFormat
             {
                 Alignment = StringAlignment.Far,
                 LineAlignment = StringAlignment.Center,
             })
-            using (var accentB = new SolidBrush(Color.FromArgb(140, 120, 125, 135)))
-                g.DrawString(timeText, CynezaDrawing.ParamFont, accentB, timeRect, sf2);
+            using (var timeBrush = new SolidBrush(Color.FromArgb(140, 120, 125, 135)))
+                g.DrawString(timeText, CynezaDrawing.ParamFont, timeBrush, timeRect, timeFormat);
 
             if (hasAccount || Owner is CynezaSolverComponent)
             {
@@ -2716,11 +2716,11 @@ Workflow setup:
                     bool connectedViaData = false;
                     foreach (var src in param.Sources)
                     {
-                        IGH_DocumentObject staticOwner = src.Attributes?.GetTopLevel?.DocObject;
-                        if (staticOwner is CynezaAccountComponent || staticOwner is CynezaRunComponent
-                            || staticOwner is CynezaSolverComponent
-                            || staticOwner is CynezaSelectWorkflowComponent
-                            || staticOwner is CynezaInputComponent)
+                        IGH_DocumentObject topLevelOwner = src.Attributes?.GetTopLevel?.DocObject;
+                        if (topLevelOwner is CynezaAccountComponent || topLevelOwner is CynezaRunComponent
+                            || topLevelOwner is CynezaSolverComponent
+                            || topLevelOwner is CynezaSelectWorkflowComponent
+                            || topLevelOwner is CynezaInputComponent)
                         {
                             connectedViaData = true;
                             break;
@@ -2738,17 +2738,17 @@ Workflow setup:
                     // Reverse scan: a Cyneza component has this panel in its input sources
                     if (!connectedViaData)
                     {
-                        foreach (IGH_DocumentObject obj2 in doc.Objects)
+                        foreach (IGH_DocumentObject other in doc.Objects)
                         {
-                            var vc = obj2 as GH_Component;
-                            if (vc == null) continue;
-                            if (!(vc is CynezaAccountComponent || vc is CynezaRunComponent
-                                || vc is CynezaSolverComponent
-                                || vc is CynezaSelectWorkflowComponent
-                                || vc is CynezaInputComponent))
+                            var component = other as GH_Component;
+                            if (component == null) continue;
+                            if (!(component is CynezaAccountComponent || component is CynezaRunComponent
+                                || component is CynezaSolverComponent
+                                || component is CynezaSelectWorkflowComponent
+                                || component is CynezaInputComponent))
                                 continue;
 
-                            foreach (var inp in vc.Params.Input)
+                            foreach (var inp in component.Params.Input)
                             {
                                 foreach (var src in inp.Sources)
                                 {
