@@ -161,12 +161,10 @@ namespace WelteTo.Canvas
             _replacePending = true;
             var leftStubs = Owner.Params.Input.Count;
             var rightStubs = Owner.Params.Output.Count;
-            float stubSpacing = ParamsWireSourceSpacing;
-            float hh = ButtonH;
             bool isSolver = Owner is CynezaSolverComponent;
 
             // Height grows with the number of input/output stubs (ParamStepMin per row).
-            float accountExtraBottom = Comp != null ? hh + ButtonGap * 2f : 0f; // extra bottom for bound button
+            float accountExtraBottom = Comp != null ? ButtonH + ButtonGap * 2f : 0f; // extra bottom for bound button
             // Each stub row adds ParamStepMin. Example for a non-account owner: 3 outputs give 18,
             // plus HeaderH 20 makes 38, raised to the 70 minimum. Account owners skip that minimum
             // and add ButtonH plus two gaps (24) instead.
@@ -277,21 +275,20 @@ namespace WelteTo.Canvas
             if (isSolver)
             {
                 // ⋯ on the row after the last output stub.
-                float fbTop = firstRightStubY;
                 _menuButtonBounds = new RectangleF(
-                    Pivot.X + newW - 8f - stubSpacing,
-                    fbTop - hh * 0.5f,
-                    stubSpacing,
-                    hh);
+                    Pivot.X + newW - 8f - ParamsWireSourceSpacing,
+                    firstRightStubY - ButtonH * 0.5f,
+                    ParamsWireSourceSpacing,
+                    ButtonH);
             }
             else
             {
                 // ⋯ inside the block at the bottom right.
                 _menuButtonBounds = new RectangleF(
-                    Pivot.X + newW - 8f - stubSpacing,
-                    Pivot.Y + newH - 8f - hh + 8f,
-                    stubSpacing,
-                    hh);
+                    Pivot.X + newW - 8f - ParamsWireSourceSpacing,
+                    Pivot.Y + newH - 8f - ButtonH + 8f,
+                    ParamsWireSourceSpacing,
+                    ButtonH);
             }
 
             _solverRunButtonBounds = RectangleF.Empty;
@@ -860,24 +857,23 @@ namespace WelteTo.Canvas
                     var url = slot.OpenUrl;
                     if (string.IsNullOrWhiteSpace(url))
                         return GH_ObjectResponse.Handled;
-                    string openTarget = url;
                     if (slot.Kind == PreviewSlotKind.Video)
                     {
-                        CynezaMediaViewerForm.Show(openTarget, MediaViewerKind.Video);
+                        CynezaMediaViewerForm.Show(url, MediaViewerKind.Video);
                         return GH_ObjectResponse.Handled;
                     }
                     if (slot.Kind == PreviewSlotKind.Model3d)
                     {
-                        CynezaMediaViewerForm.Show(openTarget, MediaViewerKind.Model3d);
+                        CynezaMediaViewerForm.Show(url, MediaViewerKind.Model3d);
                         return GH_ObjectResponse.Handled;
                     }
 
                     // http(s) or file: — do not open via OS to avoid file-type pickers.
-                    if (openTarget.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
-                        openTarget.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ||
-                        openTarget.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+                    if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
+                        url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ||
+                        url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
                     {
-                        CynezaMediaViewerForm.Show(openTarget, MediaViewerKind.Image);
+                        CynezaMediaViewerForm.Show(url, MediaViewerKind.Image);
                     }
                     return GH_ObjectResponse.Handled;
                 }
@@ -1208,8 +1204,7 @@ namespace WelteTo.Canvas
                 // Account:  Comp.IsBusy     covers loading, sign-in, auth-check phases.
                 // Run:      IsExecuting      covers "Running…" agent spinner.
                 // Solver:   IsExecuting      covers "Stepping…" agent spinner.
-                var runningComp = Owner as CynezaRunComponent;
-                if ((runningComp?.IsExecuting == true)
+                if (((Owner as CynezaRunComponent)?.IsExecuting == true)
                     || (Owner as CynezaSolverComponent)?.IsExecuting == true
                     || (Comp?.IsBusy == true))
                 {
