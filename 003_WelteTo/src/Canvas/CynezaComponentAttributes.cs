@@ -2189,7 +2189,7 @@ namespace WelteTo.Canvas
             {
                 // While busy, the spinner replaces the email and password fields. The button stays
                 // visible with the "Signing in…" text.
-                DrawLoadingAgent(g, (string)null);
+                DrawLoadingAgent(g, null);
             }
             else
             {

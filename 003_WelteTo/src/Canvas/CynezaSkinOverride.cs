@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using Grasshopper.GUI.Canvas;
 using GH_Skin = Grasshopper.GUI.Canvas.GH_Skin;
 
@@ -21,7 +20,7 @@ internal static class CynezaSkinOverride
 
     public static void ApplyAndScheduleRestore(GH_Canvas? canvas)
     {
-        if (canvas == null || ((Control)canvas).IsDisposed) return;
+        if (canvas == null || canvas.IsDisposed) return;
 
         // The originals are captured only once; repeated calls before the restore must not save
         // the already-swapped brand styles as originals.
@@ -38,7 +37,7 @@ internal static class CynezaSkinOverride
         {
             _restoreScheduled = true;
             // Posted to the WinForms message queue — fires after the current paint message completes.
-            ((Control)canvas).BeginInvoke((System.Action)Restore);
+            canvas.BeginInvoke((System.Action)Restore);
         }
     }
 
