@@ -55,17 +55,17 @@ internal static class CynezaRunResultMedia
         {
             using (var doc = JsonDocument.Parse(result))
             {
-                if (TryFindVideoUrl(doc.RootElement, out var vu))
+                if (TryFindVideoUrl(doc.RootElement, out var videoUrl))
                     return new CynezaRunPreviewInfo
                     {
                         Kind = CynezaRunPreviewKind.Video,
-                        OpenUrl = vu
+                        OpenUrl = videoUrl
                     };
-                if (TryFindModelUrl(doc.RootElement, out var mu))
+                if (TryFindModelUrl(doc.RootElement, out var modelUrl))
                     return new CynezaRunPreviewInfo
                     {
                         Kind = CynezaRunPreviewKind.Model3d,
-                        OpenUrl = mu
+                        OpenUrl = modelUrl
                     };
             }
         }
