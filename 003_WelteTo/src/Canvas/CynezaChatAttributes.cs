@@ -632,15 +632,14 @@ namespace WelteTo.Canvas
                 float h = Bounds.Height;
 
                 // Drop shadow
-                float shadowOffset = 5f;
-                using (GraphicsPath shadowPath = CynezaDrawing.CreateRoundedPath(x + shadowOffset, y + shadowOffset, w, h, 8f))
+                using (GraphicsPath shadowPath = CynezaDrawing.CreateRoundedPath(x + CynezaDrawing.ShadowOffset, y + CynezaDrawing.ShadowOffset, w, h, CynezaDrawing.CardRadius))
                 using (SolidBrush shadowBrush = new SolidBrush(CynezaDrawing.ShadowColor))
                 {
                     g.FillPath(shadowBrush, shadowPath);
                 }
 
                 // Card background
-                using (GraphicsPath cardPath = CynezaDrawing.CreateRoundedPath(x, y, w, h, 8f))
+                using (GraphicsPath cardPath = CynezaDrawing.CreateRoundedPath(x, y, w, h, CynezaDrawing.CardRadius))
                 {
                     using (SolidBrush cardBrush = new SolidBrush(CynezaDrawing.CardBg))
                     g.FillPath(cardBrush, cardPath);
@@ -717,7 +716,7 @@ namespace WelteTo.Canvas
                 if (Owner.Locked)
                 {
                     using (SolidBrush overlayBrush = new SolidBrush(Color.FromArgb(80, 40, 40, 40)))
-                    using (GraphicsPath overlayPath = CynezaDrawing.CreateRoundedPath(x, y, w, h, 8f))
+                    using (GraphicsPath overlayPath = CynezaDrawing.CreateRoundedPath(x, y, w, h, CynezaDrawing.CardRadius))
                     {
                         g.FillPath(overlayBrush, overlayPath);
                     }

@@ -1367,7 +1367,7 @@ namespace WelteTo.Canvas
             float x = Pivot.X;
             float y = Pivot.Y;
 
-            using (var shadowPath = CynezaDrawing.CreateRoundedPath(x + 5, y + 5, w, h, r))
+            using (var shadowPath = CynezaDrawing.CreateRoundedPath(x + CynezaDrawing.ShadowOffset, y + CynezaDrawing.ShadowOffset, w, h, r))
             using (var shadow = new SolidBrush(CynezaDrawing.ShadowColor))
                 g.FillPath(shadow, shadowPath);
 
@@ -1568,7 +1568,7 @@ namespace WelteTo.Canvas
                 return;
             }
 
-            const float innerCorner = 8f;
+            const float innerCorner = CynezaDrawing.MediaPreviewCornerRadius;
             foreach (var slot in _previewSlots)
             {
                 var r = slot.Bounds;
@@ -1602,8 +1602,8 @@ namespace WelteTo.Canvas
 
         private static void DrawPreviewChromeCard(Graphics g, RectangleF bounds)
         {
-            float innerR = 8f;
-            using (var shadowPath = CynezaDrawing.CreateRoundedPath(bounds.X + 5, bounds.Y + 5, bounds.Width, bounds.Height, innerR))
+            float innerR = CynezaDrawing.MediaPreviewCornerRadius;
+            using (var shadowPath = CynezaDrawing.CreateRoundedPath(bounds.X + CynezaDrawing.ShadowOffset, bounds.Y + CynezaDrawing.ShadowOffset, bounds.Width, bounds.Height, innerR))
             using (var shadow = new SolidBrush(CynezaDrawing.ShadowColor))
                 g.FillPath(shadow, shadowPath);
             using (var path = CynezaDrawing.CreateRoundedPath(bounds.X, bounds.Y, bounds.Width, bounds.Height, innerR))
@@ -1786,7 +1786,7 @@ namespace WelteTo.Canvas
             var bmp = disp.DisplayImage;
             if (bmp != null && bmp.Width > 0 && bmp.Height > 0)
             {
-                const float innerR = 8f;
+                const float innerR = CynezaDrawing.MediaPreviewCornerRadius;
                 var dr = _runPreviewBounds;
                 using (var chromePath = CynezaDrawing.CreateRoundedPath(dr.X, dr.Y, dr.Width, dr.Height, innerR))
                 using (var chromeBrush = new SolidBrush(CynezaDrawing.CardBg))
@@ -2161,7 +2161,7 @@ namespace WelteTo.Canvas
         {
             float r = Padding;
             using (var path = CynezaDrawing.CreateRoundedPath(
-                _drawerBounds.X + 5, _drawerBounds.Y + 5,
+                _drawerBounds.X + CynezaDrawing.ShadowOffset, _drawerBounds.Y + CynezaDrawing.ShadowOffset,
                 _drawerBounds.Width, _drawerBounds.Height, r))
             using (var shadow = new SolidBrush(CynezaDrawing.ShadowColor))
                 g.FillPath(shadow, path);

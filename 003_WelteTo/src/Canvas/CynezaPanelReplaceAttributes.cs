@@ -522,7 +522,7 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
         if (w < 10 || h < 10)
             return;
 
-        const float borderRadius = 8f;
+        const float borderRadius = CynezaDrawing.CardRadius;
 
         // Pivot matches Grasshopper hit/layout; use it for fills (avoids a rare offset vs Bounds.X/Y).
         float cardLeft = Pivot.X;
@@ -533,7 +533,7 @@ public class CynezaPanelReplaceAttributes : GH_Attributes<IGH_DocumentObject>
 
         // The shadow is the same card shape offset 5 units right and down, drawn first so the card
         // fill covers all but the offset edge.
-        using (var shadowPath = CynezaDrawing.CreateRoundedPath(cardLeft + 5, cardTop + 5, w, h, borderRadius))
+        using (var shadowPath = CynezaDrawing.CreateRoundedPath(cardLeft + CynezaDrawing.ShadowOffset, cardTop + CynezaDrawing.ShadowOffset, w, h, borderRadius))
         using (var shadowBrush = new SolidBrush(Color.FromArgb(25, 0, 0, 0)))
             g.FillPath(shadowBrush, shadowPath);
 

@@ -173,7 +173,7 @@ public sealed class CynezaSelectWorkflowAttributes : GH_ComponentAttributes
             float r = Padding;
 
             // Shadow
-            using (var sp = CynezaDrawing.CreateRoundedPath(x + 5, y + 5, width, height, r))
+            using (var sp = CynezaDrawing.CreateRoundedPath(x + CynezaDrawing.ShadowOffset, y + CynezaDrawing.ShadowOffset, width, height, r))
             using (var ss = new SolidBrush(CynezaDrawing.ShadowColor))
                 g.FillPath(ss, sp);
 
