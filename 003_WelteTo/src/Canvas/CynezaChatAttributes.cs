@@ -270,7 +270,7 @@ namespace WelteTo.Canvas
             {
                 Location = new Point((int)viewportRect.X, (int)viewportRect.Y),
                 Size = new Size(editW, editH),
-                BackColor = Color.FromArgb(255, 30, 32, 34),
+                BackColor = CynezaDrawing.DrawerFieldBg,
                 BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle,
             };
 
@@ -295,7 +295,7 @@ namespace WelteTo.Canvas
                 ScrollBars = System.Windows.Forms.ScrollBars.None,
                 AutoSize = false,
                 BorderStyle = System.Windows.Forms.BorderStyle.None,
-                BackColor = Color.FromArgb(255, 30, 32, 34),
+                BackColor = CynezaDrawing.DrawerFieldBg,
                 ForeColor = Color.FromArgb(255, 220, 220, 225),
                 Font = new Font("Segoe UI", fontSize, FontStyle.Regular),
                 Location = new Point(2, 0),
@@ -751,7 +751,7 @@ namespace WelteTo.Canvas
             RectangleF r = _inputBounds;
             Color bg = _inputHover ? Color.FromArgb(255, 45, 47, 52) : CynezaDrawing.DrawerFieldBg;
 
-            using (GraphicsPath path = CynezaDrawing.CreateRoundedPath(r.X, r.Y, r.Width, r.Height, 6f))
+            using (GraphicsPath path = CynezaDrawing.CreateRoundedPath(r.X, r.Y, r.Width, r.Height, CynezaDrawing.DrawerFieldRadius))
             {
                 using (SolidBrush brush = new SolidBrush(bg))
                     g.FillPath(brush, path);

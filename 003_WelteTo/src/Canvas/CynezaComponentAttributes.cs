@@ -2370,7 +2370,7 @@ namespace WelteTo.Canvas
         private void DrawField(Graphics g, RectangleF bounds, string label, string value, bool mask, bool editing)
         {
             // Field background
-            using (var path = CynezaDrawing.CreateRoundedPath(bounds.X, bounds.Y, bounds.Width, bounds.Height, 6f))
+            using (var path = CynezaDrawing.CreateRoundedPath(bounds.X, bounds.Y, bounds.Width, bounds.Height, CynezaDrawing.DrawerFieldRadius))
             using (var bg = new SolidBrush(CynezaDrawing.DrawerFieldBg))
                 g.FillPath(bg, path);
 

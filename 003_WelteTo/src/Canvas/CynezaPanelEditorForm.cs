@@ -142,7 +142,7 @@ internal sealed class CynezaPanelEditorForm : Form
         _txt = new TextBox
         {
             Text = initialText ?? "",
-            BackColor = Color.FromArgb(255, 30, 32, 34),
+            BackColor = CynezaDrawing.DrawerFieldBg,
             ForeColor = Color.FromArgb(255, 200, 200, 205),
             BorderStyle = BorderStyle.None,
             Font = new Font("Segoe UI", 9f),

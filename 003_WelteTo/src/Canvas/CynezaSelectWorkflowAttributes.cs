@@ -262,7 +262,7 @@ public sealed class CynezaSelectWorkflowAttributes : GH_ComponentAttributes
         var rect = _dropdownBounds;
         var bg = _dropdownHover ? Color.FromArgb(255, 45, 47, 52) : CynezaDrawing.DrawerFieldBg;
 
-        using (var path = CynezaDrawing.CreateRoundedPath(rect.X, rect.Y, rect.Width, rect.Height, 6f))
+        using (var path = CynezaDrawing.CreateRoundedPath(rect.X, rect.Y, rect.Width, rect.Height, CynezaDrawing.DrawerFieldRadius))
         {
             using (var b = new SolidBrush(bg)) g.FillPath(b, path);
             using (var pen = new Pen(Color.FromArgb(_dropdownHover ? 60 : 30, 255, 255, 255), 0.5f))
