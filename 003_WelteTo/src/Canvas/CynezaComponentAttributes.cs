@@ -2086,16 +2086,16 @@ namespace WelteTo.Canvas
                 pen.StartCap = LineCap.Round;
                 pen.EndCap = LineCap.Round;
                 pen.LineJoin = LineJoin.Round;
-                g.DrawArc(pen, tx(3f), ty(3f), ParamsWireSourceSpacing * scale, ParamsWireSourceSpacing * scale, 180f, 90f);
-                g.DrawLine(pen, tx(ErrorRowH), ty(3f), tx(18.74f), ty(5.74f));
+                g.DrawArc(pen, tx(3f), ty(3f), 18f * scale, 18f * scale, 180f, 90f);
+                g.DrawLine(pen, tx(12f), ty(3f), tx(18.74f), ty(5.74f));
                 g.DrawLine(pen, tx(18.74f), ty(5.74f), tx(21f), ty(8f));
                 g.DrawLine(pen, tx(21f), ty(3f), tx(21f), ty(8f));
-                g.DrawLine(pen, tx(21f), ty(8f), tx(ButtonH), ty(8f));
-                g.DrawArc(pen, tx(3f), ty(3f), ParamsWireSourceSpacing * scale, ParamsWireSourceSpacing * scale, 0f, 90f);
-                g.DrawLine(pen, tx(ErrorRowH), ty(21f), tx(5.26f), ty(18.26f));
-                g.DrawLine(pen, tx(5.26f), ty(18.26f), tx(3f), ty(ButtonH));
-                g.DrawLine(pen, tx(8f), ty(ButtonH), tx(3f), ty(ButtonH));
-                g.DrawLine(pen, tx(3f), ty(ButtonH), tx(3f), ty(21f));
+                g.DrawLine(pen, tx(21f), ty(8f), tx(16f), ty(8f));
+                g.DrawArc(pen, tx(3f), ty(3f), 18f * scale, 18f * scale, 0f, 90f);
+                g.DrawLine(pen, tx(12f), ty(21f), tx(5.26f), ty(18.26f));
+                g.DrawLine(pen, tx(5.26f), ty(18.26f), tx(3f), ty(16f));
+                g.DrawLine(pen, tx(8f), ty(16f), tx(3f), ty(16f));
+                g.DrawLine(pen, tx(3f), ty(16f), tx(3f), ty(21f));
             }
         }
 
@@ -2317,7 +2317,7 @@ namespace WelteTo.Canvas
                 using (var aura = new Pen(CynezaDrawing.LoadingAgentColor, 1.5f))
                 {
                     aura.DashStyle   = System.Drawing.Drawing2D.DashStyle.Custom;
-                    aura.DashPattern = new float[] { ErrorRowH, 28f };
+                    aura.DashPattern = new float[] { 12f, 28f };
                     aura.DashOffset  = dashOff;
                     g.DrawPath(aura, path);
                 }
@@ -2355,7 +2355,7 @@ namespace WelteTo.Canvas
                 using (var aura = new Pen(CynezaDrawing.LoadingAgentColor, 1.5f))
                 {
                     aura.DashStyle   = System.Drawing.Drawing2D.DashStyle.Custom;
-                    aura.DashPattern = new float[] { ErrorRowH, 28f };
+                    aura.DashPattern = new float[] { 12f, 28f };
                     aura.DashOffset  = dashOff;
                     g.DrawPath(aura, path);
                 }
