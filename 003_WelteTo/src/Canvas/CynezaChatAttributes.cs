@@ -692,8 +692,8 @@ namespace WelteTo.Canvas
                 string title = ((Owner.NickName ?? Owner.Name) ?? "CYNEZA PROMPT").ToUpperInvariant();
                 // The title starts after the left pill, at 8 + 22 + 5, and ends 4 px before the
                 // right history button.
-                float btnRight = x + 8f + 22f + 5f;
-                RectangleF titleBounds = new RectangleF(btnRight, y + Padding, _histBtnBounds.X - btnRight - 4f, HistBtnH);
+                float titleX = x + 8f + 22f + 5f;
+                RectangleF titleBounds = new RectangleF(titleX, y + Padding, _histBtnBounds.X - titleX - 4f, HistBtnH);
                 using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter })
                 {
                     g.DrawString(title, CynezaDrawing.TitleFont, CynezaDrawing.TitleBrush, titleBounds, sf);
