@@ -296,12 +296,12 @@ namespace WelteTo.Canvas
             if (isSolver)
             {
                 // Small ⓘ info button in the header to the right of the title
-                const float infoW = WorkflowItemH;
+                const float infoW = 14f;
                 _solverInfoButtonBounds = new RectangleF(
                     Pivot.X + newW - 8f - infoW,
                     Pivot.Y + 8f,
                     infoW,
-                    ErrorRowH);
+                    12f);
             }
 
             // The account drawer hangs directly under the card. The solver drawer hangs under the
@@ -506,7 +506,7 @@ namespace WelteTo.Canvas
             float x = _drawerBounds.X + 6f;
             // Width is the drawer width minus 12, leaving 6-unit margins on both sides to match
             // the x offset of 6.
-            float w = _drawerBounds.Width - ErrorRowH;
+            float w = _drawerBounds.Width - 12f;
             float y = _drawerBounds.Y + 6f;
 
             if (!Comp.IsLoggedIn)
@@ -521,9 +521,9 @@ namespace WelteTo.Canvas
                 float logoutW = 40f;
                 // The reload button is an 18-wide square-ish cell left of the 40-wide logout text,
                 // separated by 4. The summary row starts 18 below.
-                _reloadListBounds = new RectangleF(x + w - logoutW - 4f - ParamsWireSourceSpacing, y, ParamsWireSourceSpacing, 14f);
+                _reloadListBounds = new RectangleF(x + w - logoutW - 4f - 18f, y, 18f, 14f);
                 _logoutBounds = new RectangleF(x + w - logoutW, y, logoutW, 14f);
-                y += ParamsWireSourceSpacing;
+                y += 18f;
                 _accountSummaryBounds = new RectangleF(x, y, w, 14f);
             }
         }
@@ -537,7 +537,7 @@ namespace WelteTo.Canvas
         private void LayoutSolverDrawerContents()
         {
             float x = _drawerBounds.X + 6f;
-            float w = _drawerBounds.Width - ErrorRowH;
+            float w = _drawerBounds.Width - 12f;
             float y = _drawerBounds.Y + 6f;
             _solverFieldSteps = new RectangleF(x, y, w, FieldH);
             y += FieldH + FieldGap;
@@ -1262,7 +1262,7 @@ namespace WelteTo.Canvas
                     // The selection ring is drawn 3 units outside the full bounds, so it covers
                     // the drawer or preview too.
                     var outer = RectangleF.Inflate(Bounds, 3, 3);
-                    using (var path = CynezaDrawing.CreateRoundedPath(outer.X, outer.Y, outer.Width, outer.Height, ParamsBarH))
+                    using (var path = CynezaDrawing.CreateRoundedPath(outer.X, outer.Y, outer.Width, outer.Height, 10f))
                     using (var sp = new Pen(CynezaDrawing.BrandPrimary, 2f))
                         graphics.DrawPath(sp, path);
                 }
@@ -1384,7 +1384,7 @@ namespace WelteTo.Canvas
             float handleX = x + Padding;
             float handleY = y + Padding;
             float handleW = 22f;
-            float handleH = ErrorRowH;
+            float handleH = 12f;
 
             using (var handlePath = CynezaDrawing.CreateRoundedPath(handleX, handleY, handleW, handleH,
                 handleH * 0.5f))
@@ -1504,7 +1504,7 @@ namespace WelteTo.Canvas
                     {
                         string name = param.Name ?? param.NickName ?? "?";
                         DrawHandle(g, x - 6f - HandleW, py - 4f);
-                        var labelRect = new RectangleF(x + ParamsBarH, py - 7f, w * 0.4f, 14f);
+                        var labelRect = new RectangleF(x + 10f, py - 7f, w * 0.4f, 14f);
                         g.DrawString(name, CynezaDrawing.ParamFont, CynezaDrawing.ParamBrush, labelRect, inSf);
                     }
                     else if (param.Attributes.HasOutputGrip)
@@ -1840,9 +1840,9 @@ namespace WelteTo.Canvas
                 if (!_displayShowInFolderBounds.IsEmpty && !string.IsNullOrEmpty(disp.LastImagePath))
                 {
                     var iconR = new RectangleF(
-                        _displayShowInFolderBounds.X + (_displayShowInFolderBounds.Width - ErrorRowH) * 0.5f,
-                        _displayShowInFolderBounds.Y + (_displayShowInFolderBounds.Height - ErrorRowH) * 0.5f,
-                        ErrorRowH, ErrorRowH);
+                        _displayShowInFolderBounds.X + (_displayShowInFolderBounds.Width - 12f) * 0.5f,
+                        _displayShowInFolderBounds.Y + (_displayShowInFolderBounds.Height - 12f) * 0.5f,
+                        12f, 12f);
                     DrawShowInFolderIcon(g, iconR);
                 }
 
@@ -1850,9 +1850,9 @@ namespace WelteTo.Canvas
                 if (!_displayDownloadBounds.IsEmpty)
                 {
                     var iconR = new RectangleF(
-                        _displayDownloadBounds.X + (_displayDownloadBounds.Width - ErrorRowH) * 0.5f,
-                        _displayDownloadBounds.Y + (_displayDownloadBounds.Height - ErrorRowH) * 0.5f,
-                        ErrorRowH, ErrorRowH);
+                        _displayDownloadBounds.X + (_displayDownloadBounds.Width - 12f) * 0.5f,
+                        _displayDownloadBounds.Y + (_displayDownloadBounds.Height - 12f) * 0.5f,
+                        12f, 12f);
                     DrawDownloadIcon(g, iconR);
                 }
             }
@@ -1949,7 +1949,7 @@ namespace WelteTo.Canvas
                 // Example: 9 changes give "… and 3 more".
                 int remaining = diff.TotalChanges - maxVisible;
                 using (var brush = new SolidBrush(Color.FromArgb(120, 156, 163, 175)))
-                    g.DrawString($"… and {remaining} more", CynezaDrawing.WorkflowItemFont, brush, txX + ErrorRowH, txY);
+                    g.DrawString($"… and {remaining} more", CynezaDrawing.WorkflowItemFont, brush, txX + 12f, txY);
             }
 
             // Accept / Reject buttons
@@ -1962,7 +1962,7 @@ namespace WelteTo.Canvas
         {
             using (var bBrush = new SolidBrush(bulletColor))
                 g.DrawString(bullet, CynezaDrawing.WorkflowItemFont, bBrush, x, y + 1f);
-            float txX = x + ErrorRowH;
+            float txX = x + 12f;
             var rect = new RectangleF(txX, y, rightEdge - txX, lineH);
             using (var sf = new StringFormat
             {
@@ -2211,7 +2211,7 @@ namespace WelteTo.Canvas
             {
                 // The error sits 4 units under the login button. Its 16-unit allowance in
                 // CalcDrawerHeight keeps it inside the drawer.
-                float errW = _drawerBounds.Width - ErrorRowH;
+                float errW = _drawerBounds.Width - 12f;
                 float errY = _loginButtonBounds.Bottom + 4f;
                 var r = new RectangleF(_drawerBounds.X + 6f, errY, errW, ErrorRowH);
                 using (var sf = new StringFormat
@@ -2231,7 +2231,7 @@ namespace WelteTo.Canvas
             // Top row: email (left) + refresh + logout (right)
             float x = _drawerBounds.X + 6f;
             float y = _drawerBounds.Y + 6f;
-            float w = _drawerBounds.Width - ErrorRowH;
+            float w = _drawerBounds.Width - 12f;
 
             string accountText = "✓ " + (Comp?.LoggedInEmail ?? "Signed in");
             float iconRowW = _reloadListBounds.Width + 4f + _logoutBounds.Width;
@@ -2337,7 +2337,7 @@ namespace WelteTo.Canvas
             float cx    = area.X + area.Width * 0.5f;
             // Raised by 10 from the true centre, so the label below the triangle stays inside the
             // area.
-            float cy    = area.Y + area.Height * 0.5f - ParamsBarH;
+            float cy    = area.Y + area.Height * 0.5f - 10f;
             float half  = 32f * 0.5f;
             float top   = cy - half, left = cx - half;
 
